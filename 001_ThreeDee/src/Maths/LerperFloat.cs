@@ -1,0 +1,12 @@
+using Microsoft.Xna.Framework;
+
+namespace ThreeDee.Maths
+{
+    public class LerperFloat : Lerper<float>
+    {
+        protected override float Lerp(float v1, float v2, float factor)
+        {
+            return MathHelper.Lerp(v1, v2, factor);
+        }
+    }
+}
