@@ -58,7 +58,7 @@ namespace BracketEngine
         {
             if (live == null) throw new ArgumentNullException(nameof(live));
 
-            Config cfg = live.Config();
+            BracketConfig cfg = live.Config();
             Bracket canonical = Bracket.FromState(cfg, live.State());
 
             Bracket projected = null;
