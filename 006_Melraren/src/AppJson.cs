@@ -194,6 +194,28 @@ namespace Melraren
         public string Modifiers { get; set; }
     }
 
+    /// <summary>
+    /// OBS remote control settings: where obs-websocket listens and the rules run on each trigger.
+    /// </summary>
+    public class AppObsConfig
+    {
+        public bool Enabled { get; set; }
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public string Password { get; set; }
+        public List<AppObsRule> Rules { get; set; }
+    }
+
+    public class AppSettingField
+    {
+        public string Name { get; set; }
+        public string Label { get; set; }
+        public string Category { get; set; }
+        public string Type { get; set; }
+        public List<string> Values { get; set; }
+        public bool NeedsRestart { get; set; }
+    }
+
     public class AppSettingsInfo
     {
         public string Name { get; set; }

@@ -33,6 +33,12 @@ namespace Melraren
 	void ResumeRace();
 	void StartStopNext();
 	void NextRace();
+	void NextUnfinishedRace();
+	void PreviousRace();
+	/// <summary>
+	/// Clears the selected race's laps and results, without asking first.
+	/// </summary>
+	void ResetRace();
 	void NextButton();
 	void VideoCheck();
 	bool HasReplay(Race race);
@@ -63,6 +69,7 @@ namespace Melraren
 	void OpenEvent(Guid eventId);
 	void BackToEventSelector();
 	void Restart();
+	Sound.SoundManager Sounds { get; }
     }
 
     public interface IRaceControl

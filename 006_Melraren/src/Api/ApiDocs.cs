@@ -46,9 +46,9 @@ namespace Melraren.Api
                     };
 
                     string description = route.Description ?? "";
-                    // Only roles above Read get the role note and a security block; Read routes
-                    // are documented as open.
-                    if (route.Role > ApiRole.Read)
+                    // Only roles above None get the role note and a security block; routes open
+                    // to everyone are documented as open.
+                    if (route.Role > ApiRole.None)
                     {
                         // Admin is the top role, so "or higher" is added only below it. Trim
                         // removes the leading blank lines when the route had no description of its
@@ -120,7 +120,7 @@ namespace Melraren.Api
                     };
                     op["responses"] = responses;
 
-                    if (route.Role > ApiRole.Read)
+                    if (route.Role > ApiRole.None)
                     {
                         // The empty object makes auth optional in OpenAPI terms, which matches
                         // calls from the FPVTrackside machine itself needing no token.

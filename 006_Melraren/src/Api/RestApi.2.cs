@@ -143,7 +143,7 @@ namespace Melraren.Api
                 throw ApiException.Conflict("FPVTrackside refused to start the race");
         }
 
-        private void PlaySound(string sound, string text)
+        private void PlaySound(string sound, string text = null)
         {
             Sound.SoundManager sounds = Sounds;
             Race race = RaceManager.CurrentRace;
@@ -297,7 +297,7 @@ namespace Melraren.Api
 
             void Add(string id, string group, string name, Action action, bool race)
             {
-                list.Add(new AppCommand { Id = id, Group = group, Name = name, Action = action, Race = race });
+                list.Add(new AppCommand(id, group, name, action, race));
             }
 
             Add("start", "Race", "Start the selected race (Start button)", () => StartRaceFromCommand(false), true);
@@ -329,16 +329,16 @@ namespace Melraren.Api
                 Add("scene-" + Slug(s), "Scenes", "Show the Live tab on the " + Maths.CamelCaseToHuman(s) + " scene", () => ShowScene(s), false);
             }
 
-            Add("show-pilot-list", "View", "Show the pilot list", () => App.ShowPilotList(true), false);
-            Add("hide-pilot-list", "View", "Hide the pilot list", () => App.ShowPilotList(false), false);
-            Add("toggle-pilot-list", "View", "Show or hide the pilot list", () => App.TogglePilotList(), false);
-            Add("toggle-worm", "View", "Show or hide the worm (Race scene)", () => App.ToggleWorm(), false);
-            Add("show-more-channels", "View", "Show more channel tiles", () => App.ShowMoreChannels(), false);
-            Add("show-fewer-channels", "View", "Show fewer channel tiles", () => App.ShowFewerChannels(), false);
-            Add("show-laps", "View", "Show laps under the channel tiles", () => App.ShowLaps(true), false);
-            Add("hide-laps", "View", "Hide laps under the channel tiles", () => App.ShowLaps(false), false);
-            Add("reorder-channels", "View", "Re-order the channel tiles now", () => App.ReorderChannels(), false);
-            Add("toggle-subtitles", "View", "Switch subtitles on or off", () => App.ToggleSubtitles(), false);
+            Add("show-pilot-list", "View", "Show the pilot list", () => App.SetView(new AppViewChange { PilotListVisible = true }), false);
+            Add("hide-pilot-list", "View", "Hide the pilot list", () => App.SetView(new AppViewChange { PilotListVisible = false }), false);
+            Add("toggle-pilot-list", "View", "Show or hide the pilot list", () => App.SetView(new AppViewChange { PilotListVisible = !App.View.PilotListVisible }), false);
+            Add("toggle-worm", "View", "Show or hide the worm (Race scene)", () => App.SetView(new AppViewChange { WormVisible = !App.View.WormVisible }), false);
+            Add("show-more-channels", "View", "Show more channel tiles", () => App.SetView(new AppViewChange { ChannelVisibility = 1 }), false);
+            Add("show-fewer-channels", "View", "Show fewer channel tiles", () => App.SetView(new AppViewChange { ChannelVisibility = -1 }), false);
+            Add("show-laps", "View", "Show laps under the channel tiles", () => App.SetView(new AppViewChange { LapsVisible = true }), false);
+            Add("hide-laps", "View", "Hide laps under the channel tiles", () => App.SetView(new AppViewChange { LapsVisible = false }), false);
+            Add("reorder-channels", "View", "Re-order the channel tiles now", () => App.SetView(new AppViewChange { ReorderChannels = true }), false);
+            Add("toggle-subtitles", "View", "Switch subtitles on or off", () => App.SetView(new AppViewChange { SubtitlesEnabled = !App.View.SubtitlesEnabled }), false);
 
             // Channel groups are zero-based inside, while ids and names are one-based.
             // toggle-channel-group-1 toggles group 0.
@@ -348,9 +348,9 @@ namespace Melraren.Api
                 Add("toggle-channel-group-" + (group + 1), "View", "Toggle channel group " + (group + 1) + "'s tile (crashed out)", () => ToggleCrashedOut(group), false);
             }
 
-            Add("toggle-auto-runner", "Auto runner", "Pause or resume the auto runner", () => App.ToggleAutoRunner(), false);
-            Add("auto-runner-plus-10s", "Auto runner", "Add 10 seconds to the auto-runner timer", () => App.AddAutoRunnerTime(TimeSpan.FromSeconds(10)), false);
-            Add("auto-runner-minus-10s", "Auto runner", "Take 10 seconds off the auto-runner timer", () => App.AddAutoRunnerTime(TimeSpan.FromSeconds(-10)), false);
+            Add("toggle-auto-runner", "Auto runner", "Pause or resume the auto runner", () => App.SetView(new AppViewChange { AutoRunnerPaused = !App.View.AutoRunnerPaused }), false);
+            Add("auto-runner-plus-10s", "Auto runner", "Add 10 seconds to the auto-runner timer", () => App.SetView(new AppViewChange { AutoRunnerAddSeconds = 10 }), false);
+            Add("auto-runner-minus-10s", "Auto runner", "Take 10 seconds off the auto-runner timer", () => App.SetView(new AppViewChange { AutoRunnerAddSeconds = -10 }), false);
 
             Add("announce-race", "Sound", "Announce the selected race", () => PlaySound("announcerace", null), false);
             Add("announce-results", "Sound", "Announce the race results", () => PlaySound("announceresults", null), false);
@@ -366,13 +366,13 @@ namespace Melraren.Api
             }
 
             Add("stop-sound", "Sound", "Stop the sound playing now", () => Sounds.StopSound(), false);
-            Add("mute-tts", "Sound", "Mute speech", () => App.MuteTTS(true), false);
-            Add("unmute-tts", "Sound", "Unmute speech", () => App.MuteTTS(false), false);
-            Add("mute-wav", "Sound", "Mute sound files", () => App.MuteWAV(true), false);
-            Add("unmute-wav", "Sound", "Unmute sound files", () => App.MuteWAV(false), false);
+            Add("mute-tts", "Sound", "Mute speech", () => App.SetView(new AppViewChange { MuteTts = true }), false);
+            Add("unmute-tts", "Sound", "Unmute speech", () => App.SetView(new AppViewChange { MuteTts = false }), false);
+            Add("mute-wav", "Sound", "Mute sound files", () => App.SetView(new AppViewChange { MuteWav = true }), false);
+            Add("unmute-wav", "Sound", "Unmute sound files", () => App.SetView(new AppViewChange { MuteWav = false }), false);
 
-            Add("obs-pause", "OBS", "Stop sending automatic OBS changes", () => App.SetObsActive(false), false);
-            Add("obs-resume", "OBS", "Resume automatic OBS changes", () => App.SetObsActive(true), false);
+            Add("obs-pause", "OBS", "Stop sending automatic OBS changes", () => App.ObsActive = false, false);
+            Add("obs-resume", "OBS", "Resume automatic OBS changes", () => App.ObsActive = true, false);
             Add("obs-reconnect", "OBS", "Reconnect to OBS", () => App.ObsReconnect(), false);
 
             list.AddRange(App.Commands);

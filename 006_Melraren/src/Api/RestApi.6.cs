@@ -307,7 +307,7 @@ public partial class RestApi {
 
 		Write("POST", "meeting/sync", "Meeting sync", "Create or update the meeting from a plan",
 				typeof(MeetingPlanRequest), typeof(MeetingSyncResultDto), Sync,
-				note: "Idempotent: send the same plan again and nothing changes. Pilots, rounds and races are matched by " +
+				description: "Idempotent: send the same plan again and nothing changes. Pilots, rounds and races are matched by " +
 						"`externalId` (a pilot also by name, which then takes the externalId). Missing ones are created, changed ones " +
 						"updated. A race that has started or finished is never touched — it is reported as `locked`. " +
 						"With `removeMissing: true`, races that have an externalId, haven't been run and aren't in the plan are deleted. " +
@@ -317,7 +317,7 @@ public partial class RestApi {
 				typeof(RacePatchRequest), typeof(RaceDto), PatchRace);
 
 		Write("PUT", "event/channels", "Event", "Set the event's channels", typeof(ChannelsRequest), typeof(EventDto), SetChannels,
-				note: "Labels (`R1`), frequencies (`5658`) or IDs, in the order to use. " +
+				description: "Labels (`R1`), frequencies (`5658`) or IDs, in the order to use. " +
 						"FPVTrackside reloads the event to apply new channels, so the API is unavailable for a few seconds afterwards. " +
 						"Refused (409) while a race is running.");
 

@@ -26,6 +26,10 @@ public partial class RestApi : IDisposable
     /// </summary>
     public static TimeSpan UIThreadTimeout = TimeSpan.FromSeconds(15);
 
+    /// <summary>The window's tabs, as the app/tab route text lists them.</summary>
+    private static readonly string[] RaceTabs =
+        { "Rounds", "Live", "Replay", "Lap Records", "Lap Count", "Points", "Channel List", "RSSI Analyser", "Photo Booth", "Patreons" };
+
     /// <summary>
     /// The stage formats offered to clients; each Uses list names the settings that format reads.
     /// </summary>

@@ -387,7 +387,7 @@ namespace Melraren.Api
                   });
 
             Get("app/commands", tag: "Interface", summary: "Every command the window can run",
-                response: typeof(AppCommandInfo), responseArray: true,
+                response: typeof(AppCommandInfo), array: true,
                 description: "Menu items, keyboard-shortcut actions, settings dialogs and new windows, by name. "
                     + "Run one with POST /app/commands/{name}.",
                 handler: r => Commands().Select(c => new AppCommandInfo { Name = c.Name, Group = c.Group, Summary = c.Summary, RaceControl = c.RaceControl }).ToList());
@@ -412,7 +412,7 @@ namespace Melraren.Api
                   });
 
             Get("app/events", tag: "Interface", summary: "List the events FPVTrackside has",
-                response: typeof(EventListItemDto), responseArray: true,
+                response: typeof(EventListItemDto), array: true,
                 handler: r => Events());
 
             Write("POST", "app/events/{eventId}/open", tag: "Interface", summary: "Open another event",
@@ -502,7 +502,7 @@ namespace Melraren.Api
                       // Active is three-valued: null leaves OBS as it is, true resumes and false
                       // pauses. Reconnect only acts on an explicit true, so null and false do
                       // nothing.
-                      if (change.Active.HasValue) { if (change.Active.Value) App.ObsResume(); else App.ObsPause(); }
+                      if (change.Active.HasValue) App.ObsActive = change.Active.Value;
                       // Reconnect runs after any pause or resume, so a body with both values
                       // applies the pause state first and then re-opens the connection.
                       if (change.Reconnect == true) App.ObsReconnect();
@@ -583,7 +583,7 @@ namespace Melraren.Api
             // ---- settings ----
 
             Get("settings", tag: "Settings", summary: "List the settings groups and their fields",
-                response: typeof(AppSettingsInfo), responseArray: true,
+                response: typeof(AppSettingsInfo), array: true,
                 handler: r => App.SettingsGroups.Select(AppSettings.Describe).ToList());
 
             Get("settings/{group}", tag: "Settings", summary: "Get a settings group", response: typeof(object),
@@ -607,7 +607,7 @@ namespace Melraren.Api
             Get("export/{table}", tag: "Export", summary: "Get an export table", response: typeof(ExportTableDto),
                 description: "`table` is `pbs`, `raw-laps` or `race-results`"
                     + " — the tables behind the Export menu. `?decimals=` overrides the export decimal places.",
-                queryParams: new[] { "decimals" },
+                query: new[] { "decimals" },
                 handler: Export);
 
             Examples(new Dictionary<string, string>

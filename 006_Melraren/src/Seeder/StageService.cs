@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using BracketEngine;
 using RaceLib;
 using Melraren.Api;
+using Race = RaceLib.Race;
 
 namespace Melraren.Seeder
 {

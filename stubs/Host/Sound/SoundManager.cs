@@ -11,6 +11,9 @@ namespace Sound
     {
         private readonly EventManager eventManager;
 
+        /// <summary>How many custom sounds there are (Custom1, Custom2, ...).</summary>
+        public int NrOfSounds => Enum.GetNames(typeof(SoundKey)).Count(n => n.StartsWith("Custom"));
+
         public bool MuteTTS { get; set; }
         public bool MuteWAV { get; set; }
 

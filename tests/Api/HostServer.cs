@@ -1,0 +1,77 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Backend.Tests.Api;
+
+/// <summary>The host program, started in its own process on a free loopback port with a fresh data directory.</summary>
+public sealed class HostServer : IDisposable
+{
+    private readonly Process process;
+    private readonly HttpClient client = new HttpClient();
+
+    public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
+    public string BaseUrl { get; }
+
+    public HostServer() : this("0.3") { }
+
+    public HostServer(string startDelaySeconds)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        BaseUrl = "http://localhost:" + port + "/";
+        var start = new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "HostProgram.dll"), "--data", DataDirectory, "--listen", BaseUrl, "--start-delay", startDelaySeconds },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        for (int i = 0; ; i++)
+        {
+            try { if (client.GetAsync(BaseUrl + "api/v1").Result.IsSuccessStatusCode) break; }
+            catch (AggregateException) when (i < 100) { }
+            Thread.Sleep(100);
+        }
+    }
+
+    public (HttpStatusCode Status, JToken Body) Send(string method, string path, object body = null, string token = null)
+    {
+        var (status, text) = SendText(method, path,
+            body == null ? null : body as string ?? JsonConvert.SerializeObject(body), token);
+        return (status, text.Length == 0 ? null : JToken.Parse(text));
+    }
+
+    public (HttpStatusCode Status, string Body) SendText(string method, string path, string body = null, string token = null)
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), BaseUrl + "api/v1/" + path);
+        if (method != "GET") request.Content = new StringContent(body ?? "", Encoding.UTF8, "application/json");
+        if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        var response = client.Send(request);
+        return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+    }
+
+    /// <summary>The body of a request that must succeed with the given status.</summary>
+    public JToken Ok(string method, string path, object body = null, HttpStatusCode status = HttpStatusCode.OK, string token = null)
+    {
+        var (got, json) = Send(method, path, body, token);
+        if (got != status) throw new Xunit.Sdk.XunitException($"{method} {path}: {(int)got} {json}");
+        return json;
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { }
+        client.Dispose();
+        try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
+    }
+}
