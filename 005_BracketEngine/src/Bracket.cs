@@ -450,6 +450,10 @@ public class Bracket
                 target = cfg.PilotCount;
             }
             roundsNeeded = CalculateRoundsNeeded(cfg.PilotCount, target, cfg.PilotsPerRace, cfg.PilotsToAdvance);
+            if (roundsNeeded < 1 && cfg.PilotCount > target)
+            {
+                roundsNeeded = 1;
+            }
             int final = 0;
             if (cfg.PilotCount > 1)
             {
@@ -531,6 +535,12 @@ public class Bracket
                 AppendChaseTheAceRaces(state.Rounds, directPilots);
             }
             PopulateChaseTheAceFinalists();
+        }
+        else if (CountRacesInRound(state.Races, state.Rounds - 1) * cfg.PilotsToAdvance > Go.MinInt(cfg.PilotsPerRace, cfg.PilotCount))
+        {
+            // The final is one race, so semi-finals that would send it more than a race of pilots
+            // (more than half of each race advancing) are narrowed to fit.
+            SetSemiFinalTargets(Go.MinInt(cfg.PilotsPerRace, cfg.PilotCount));
         }
     }
 
@@ -1312,7 +1322,8 @@ public class Bracket
                 continue;
             }
             // With a full placement, first place gets 1 point, second 2, and so on, so fewer
-            // points is better. A winners-only result gives just the winner 1 point.
+            // points is better. A winners-only result gives the winner 1 point and the others,
+            // tied for second, 2 each.
             if (r.FullPlacement)
             {
                 int rank = 0;
@@ -1324,7 +1335,10 @@ public class Bracket
             }
             else
             {
-                cta.Points[r.Winners[0]] = cta.Points.Get(r.Winners[0]) + 1;
+                foreach (string p in Go.Iter(r.Pilots))
+                {
+                    cta.Points[p] = cta.Points.Get(p) + (p == r.Winners[0] ? 1 : 2);
+                }
             }
             string winner = r.Winners[0];
             cta.Wins[winner] = cta.Wins.Get(winner) + 1;
@@ -1524,7 +1538,7 @@ public class Bracket
                 {
                     int cand = (slot + step) % n;
                     Race r = sorted[cand];
-                    if (Go.Len(r.Pilots) >= cfg.PilotsPerRace || lockedSlot.Contains(cand))
+                    if ((r.FinalTarget == 0 && Go.Len(r.Pilots) >= cfg.PilotsPerRace) || lockedSlot.Contains(cand))
                     {
                         continue;
                     }
@@ -1542,7 +1556,7 @@ public class Bracket
                     {
                         int cand = (slot + i) % n;
                         Race r = sorted[cand];
-                        if (Go.Len(r.Pilots) >= cfg.PilotsPerRace)
+                        if (r.FinalTarget == 0 && Go.Len(r.Pilots) >= cfg.PilotsPerRace)
                         {
                             continue;
                         }
@@ -2185,8 +2199,9 @@ public class Bracket
     }
 
     /// <summary>
-    /// Returns the winners of a side's last round in race-number order, or null if the side has no
-    /// races or that round is unfinished.
+    /// Returns the winners of a side's last round, best first: by their place in their race, then
+    /// by seed, so that race order never decides who goes on. Null if the side has no races or that
+    /// round is unfinished.
     /// </summary>
     private List<string>? SideFinalists(string slot)
     {
@@ -2214,13 +2229,15 @@ public class Bracket
                 finalRaces.Add(r);
             }
         }
-        Go.SortStable(finalRaces, (a, b) => RaceIndexNum(a.Id) < RaceIndexNum(b.Id));
-        var finalists = new List<string>();
+        var finalists = new List<(string Pilot, int Place)>();
         foreach (Race r in finalRaces)
         {
-            finalists.AddRange(Go.Iter(r.Winners));
+            for (int i = 0; i < Go.Len(r.Winners); i++)
+            {
+                finalists.Add((r.Winners[i], i));
+            }
         }
-        return finalists;
+        return finalists.OrderBy(f => f.Place).ThenBy(f => SeedOf(f.Pilot)).Select(f => f.Pilot).ToList();
     }
 
     internal static int CountRacesInRound(List<Race> races, int round)

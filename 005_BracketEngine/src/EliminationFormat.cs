@@ -100,8 +100,8 @@ public class EliminationFormat : IRaceFormat
     };
 
     /// <summary>
-    /// Builds display titles; races are numbered within their bracket and round in state order,
-    /// starting at 1.
+    /// Builds display titles; races are numbered as their ids are (race-3 is "Race 3"), or within
+    /// their bracket and round in state order when the id carries no number.
     /// </summary>
     internal Dictionary<string, string> RaceTitles()
     {
@@ -118,6 +118,8 @@ public class EliminationFormat : IRaceFormat
             if (r.Bracket == "winners" && r.Round > winnersMax) winnersMax = r.Round;
         }
         var isSingle = b.Config().EliminationType == "single";
+        // With a chase-the-ace final, the chase is the final and the last winners round the semifinal.
+        int finalRound = BracketEngine.Bracket.HasChaseTheAceRace(st.Races) ? winnersMax + 1 : winnersMax;
         var titles = new Dictionary<string, string>();
         foreach (var r in Go.Iter(st.Races))
         {
@@ -127,11 +129,11 @@ public class EliminationFormat : IRaceFormat
             switch (r.Bracket)
             {
                 case "winners":
-                    // In single elimination the last three rounds are named from the highest
-                    // winners round, e.g. with 4 rounds round 2 is the quarterfinal.
-                    if (isSingle && r.Round == winnersMax) t = "Final";
-                    else if (isSingle && r.Round == winnersMax - 1) t = "Semifinal";
-                    else if (isSingle && r.Round == winnersMax - 2) t = "Quarterfinal";
+                    // In single elimination the last three rounds are named back from the final,
+                    // e.g. with 4 rounds round 2 is the quarterfinal.
+                    if (isSingle && r.Round == finalRound) t = "Final";
+                    else if (isSingle && r.Round == finalRound - 1) t = "Semifinal";
+                    else if (isSingle && r.Round == finalRound - 2) t = "Quarterfinal";
                     else if (isSingle) t = "Round " + Go.Itoa(r.Round);
                     else t = "Winners Round " + Go.Itoa(r.Round);
                     break;
@@ -151,7 +153,8 @@ public class EliminationFormat : IRaceFormat
                     t = SlotLabel(r.Bracket);
                     break;
             }
-            if (multi) t += " — Race " + Go.Itoa(idx);
+            int number = BracketEngine.Bracket.RaceIndexNum(r.Id);
+            if (multi) t += " — Race " + Go.Itoa(number > 0 ? number : idx);
             titles[r.Id] = t;
         }
         return titles;

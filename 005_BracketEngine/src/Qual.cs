@@ -493,9 +493,10 @@ public class Qual
         }
         else
         {
-            // When only the winner is known, only the winner's points change. The others keep
-            // their totals.
-            c.Points[done.Winners[0]] = c.Points.Get(done.Winners[0]) + 1;
+            // When only the winner is known, the winner earns 1 point and the others tie for
+            // second with 2 each, on the same fewer-is-better scale.
+            foreach (var p in Go.Iter(done.Pilots))
+                c.Points[p] = c.Points.Get(p) + (p == done.Winners[0] ? 1 : 2);
         }
 
         var winner = done.Winners[0];
@@ -509,6 +510,40 @@ public class Qual
             ComputeCTAStandings();
             RemoveUnrunCTA();
         }
+    }
+
+    /// <summary>
+    /// Rebuilds the chase's wins, points and champion from its completed heats in order, after one
+    /// of them is edited or reset. Heats dropped for a champion who no longer stands come back.
+    /// </summary>
+    void RecomputeCTA()
+    {
+        var c = state!.ChaseTheAce;
+        if (c == null)
+            return;
+        c.Wins = new GoMap<int>();
+        c.Points = new GoMap<int>();
+        c.Champion = "";
+        c.IsComplete = false;
+        c.Standings = null;
+        var heats = new List<Race>();
+        foreach (var r in Go.Iter(state.Races))
+            if (r.Bracket == "chase-the-ace")
+                heats.Add(r);
+        Go.SortStable(heats, (a, b) => CtaIndex(a.Id) < CtaIndex(b.Id));
+        foreach (var r in heats)
+        {
+            if (c.IsComplete)
+                break;
+            if (r.IsComplete)
+                AdvanceCTA(r);
+        }
+        if (c.IsComplete)
+            return;
+        for (int i = 1; i <= MaxCTARaces(FinalistCount(), cfg.AceWinsRequired); i++)
+            if (FindRace("CTA-" + Go.Itoa(i)) == null)
+                state.Races = Go.Append(state.Races, new Race { Id = "CTA-" + Go.Itoa(i), Round = spec.FinalRound, Bracket = "chase-the-ace" });
+        BuildSources();
     }
 
     internal void ComputeCTAStandings()
@@ -585,12 +620,17 @@ public class Qual
             ApplyPlacement(raceId, placement);
             return;
         }
-        // ApplyPlacement rejects completed races, so the result is cleared first.
+        // ApplyPlacement rejects completed races, so the result is cleared first; a chase heat's
+        // wins are then counted again without it, and again in order once it is recorded.
         r.Winners = null;
         r.Losers = null;
         r.IsComplete = false;
         r.FullPlacement = false;
+        if (r.Bracket == "chase-the-ace")
+            RecomputeCTA();
         ApplyPlacement(raceId, placement);
+        if (r.Bracket == "chase-the-ace")
+            RecomputeCTA();
     }
 
     /// <summary>Clear raceID's recorded result back to the pending state.</summary>
@@ -607,6 +647,8 @@ public class Qual
         r.Losers = null;
         r.IsComplete = false;
         r.FullPlacement = false;
+        if (r.Bracket == "chase-the-ace")
+            RecomputeCTA();
         // Propagate runs after clearing so races fed by this one go back to pending.
         Propagate();
     }

@@ -75,32 +75,24 @@ public static class QualSpec
         List<List<string>> groups = Bracket.BalancedSeeding(seeds, ppr);
         List<string> ids = new List<string>();
         List<int> sizes = new List<int>();
+        List<int> advs = new List<int>();
         for (int i = 0; i < groups.Count; i++) {
             List<string> g = groups[i];
             string id = "W1-" + Go.Itoa(i + 1);
             body.Add(new SpecRace { Id = id, Round = 1, Slot = "winners", Advance = Math.Min(adv, g.Count), Sources = SeedSources(NamesToSeeds(g)) });
-            ids.Add(id); sizes.Add(g.Count);
+            ids.Add(id); sizes.Add(g.Count); advs.Add(Math.Min(adv, g.Count));
         }
         // Losers of each winners round are stored per round so they can join the losers bracket at
         // a matching point.
-        var losersSources = new List<List<SlotRef>> { LoserRefs(ids, sizes, adv) };
+        var losersSources = new List<List<SlotRef>> { LoserRefs(ids, sizes, advs) };
         int wround = 1;
         while (ids.Count > 1) {
-            List<SlotRef> adv2 = AdvancerRefs(ids, sizes, adv);
+            List<SlotRef> adv2 = AdvancerRefs(ids, sizes, advs);
             wround++;
             // Winners rounds take odd round numbers, leaving even ones for losers rounds.
             round += 2;
-            List<List<SlotRef>> chunks = ChunkRefs(adv2, ppr);
-            List<string> nids = new List<string>();
-            List<int> nsz = new List<int>();
-            for (int i = 0; i < Go.Len(chunks); i++) {
-                List<SlotRef> ch = chunks[i];
-                string id = "W" + Go.Itoa(wround) + "-" + Go.Itoa(i + 1);
-                body.Add(new SpecRace { Id = id, Round = round, Slot = "winners", Advance = Math.Min(adv, ch.Count), Sources = ch });
-                nids.Add(id); nsz.Add(ch.Count);
-            }
-            ids = nids; sizes = nsz;
-            losersSources.Add(LoserRefs(nids, nsz, adv));
+            ids = EmitRound(body, "W" + Go.Itoa(wround), round, "winners", adv2, ppr, adv, out sizes, out advs);
+            losersSources.Add(LoserRefs(ids, sizes, advs));
         }
         string winnersFinal = ids[0];
         int lround = round;
@@ -108,9 +100,13 @@ public static class QualSpec
         int lround2 = 2; int lrnum = 0;
         List<string> lastIDs = new List<string>();
         Action emit = delegate {
-            lastIDs = EmitLosersRound(body, ref lrnum, lround2, pool, ppr, adv, out List<int> lsz);
+            lrnum++;
+            // A losers race comes after every race that feeds it.
+            int fed = pool.Select(r => body.Find(x => x.Id == r.FromId)?.Round ?? 0).DefaultIfEmpty(0).Max();
+            if (lround2 <= fed) { lround2 = fed + 1; }
+            lastIDs = EmitRound(body, "L" + Go.Itoa(lrnum), lround2, "losers", pool, ppr, adv, out List<int> lsz, out List<int> ladv);
             lround2 += 2;
-            pool = AdvancerRefs(lastIDs, lsz, adv);
+            pool = AdvancerRefs(lastIDs, lsz, ladv);
         };
         for (int i = 1; i < losersSources.Count; i++) {
             // Before the first drop-in, any pool of two or more is raced down; later the pool is
@@ -139,16 +135,23 @@ public static class QualSpec
         }
         return new Spec { Body = body, WinnersFinalId = winnersFinal, LosersFinalId = losersFinal, Finalists = finalists, FinalRound = finalRound, CTA = cta };
     }
-    private static List<string> EmitLosersRound(List<SpecRace> body, ref int lrnum, int lround, List<SlotRef> pool, int ppr, int adv, out List<int> sizes) {
-        lrnum++;
-        List<List<SlotRef>> chunks = ChunkRefs(pool, ppr);
+    /// <summary>
+    /// One round's races over the refs. When every race would advance all its pilots (more than
+    /// half of a race advancing), each advances one fewer than it holds, so the round shrinks the
+    /// field and the rounds come to an end.
+    /// </summary>
+    private static List<string> EmitRound(List<SpecRace> body, string prefix, int round, string slot, List<SlotRef> refs, int ppr, int adv, out List<int> sizes, out List<int> advs) {
+        List<List<SlotRef>> chunks = ChunkRefs(refs, ppr);
+        bool narrow = Go.Len(chunks) > 1 && chunks.All(ch => ch.Count <= adv);
         List<string> ids = new List<string>();
         sizes = new List<int>();
+        advs = new List<int>();
         for (int i = 0; i < Go.Len(chunks); i++) {
             List<SlotRef> ch = chunks[i];
-            string id = "L" + Go.Itoa(lrnum) + "-" + Go.Itoa(i + 1);
-            body.Add(new SpecRace { Id = id, Round = lround, Slot = "losers", Advance = Math.Min(adv, ch.Count), Sources = ch });
-            ids.Add(id); sizes.Add(ch.Count);
+            string id = prefix + "-" + Go.Itoa(i + 1);
+            int a = narrow ? Math.Max(1, ch.Count - 1) : Math.Min(adv, ch.Count);
+            body.Add(new SpecRace { Id = id, Round = round, Slot = slot, Advance = a, FinalTarget = narrow ? a : 0, Sources = ch });
+            ids.Add(id); sizes.Add(ch.Count); advs.Add(a);
         }
         return ids;
     }
@@ -156,21 +159,22 @@ public static class QualSpec
     /// Refs are ordered by place first, so all winners come before all runners-up; chunking then
     /// spreads them across races.
     /// </summary>
-    internal static List<SlotRef> AdvancerRefs(List<string> ids, List<int> sizes, int adv) {
+    internal static List<SlotRef> AdvancerRefs(List<string> ids, List<int> sizes, List<int> advs) {
         var refs = new List<SlotRef>();
-        for (int p = 1; p <= adv; p++) {
+        for (int p = 1; p <= advs.DefaultIfEmpty(0).Max(); p++) {
             for (int j = 0; j < ids.Count; j++) {
                 // A race smaller than the place asked for gives no ref for that place.
-                if (p <= sizes[j]) { refs.Add(new SlotRef(ids[j], p)); }
+                if (p <= sizes[j] && p <= advs[j]) { refs.Add(new SlotRef(ids[j], p)); }
             }
         }
         return refs;
     }
-    internal static List<SlotRef> LoserRefs(List<string> ids, List<int> sizes, int adv) {
+    internal static List<SlotRef> LoserRefs(List<string> ids, List<int> sizes, List<int> advs) {
         var refs = new List<SlotRef>();
         for (int j = 0; j < ids.Count; j++) {
-            // Only places past adv count as losers; a race with adv or fewer pilots drops no one.
-            for (int p = adv + 1; p <= sizes[j]; p++) { refs.Add(new SlotRef(ids[j], p)); }
+            // Only places past the race's advance count are losers; a race with that many or fewer
+            // pilots drops no one.
+            for (int p = advs[j] + 1; p <= sizes[j]; p++) { refs.Add(new SlotRef(ids[j], p)); }
         }
         return refs;
     }

@@ -169,7 +169,7 @@ public class QualifierFormat : IRaceFormat
                     title = "Redemption Round " + Go.Itoa(r.Round);
                     break;
                 case "grand-final":
-                    out_[r.Id] = "Final — Top 4 Qualify";
+                    out_[r.Id] = "Final — Top " + Go.Itoa(r.FinalTarget) + " Qualify";
                     continue;
                 // Chase-the-ace heats always carry their ordinal, even when there is only one
                 // heat.

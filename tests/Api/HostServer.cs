@@ -12,6 +12,7 @@ public sealed class HostServer : IDisposable
 {
     private readonly Process process;
     private readonly HttpClient client = new HttpClient();
+    private readonly StringBuilder output = new StringBuilder();
 
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
     public string BaseUrl { get; }
@@ -32,14 +33,15 @@ public sealed class HostServer : IDisposable
             RedirectStandardError = true,
         };
         process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         for (int i = 0; ; i++)
         {
+            if (process.HasExited || i == 300) throw new InvalidOperationException("the host program did not start:\n" + output);
             try { if (client.GetAsync(BaseUrl + "api/v1").Result.IsSuccessStatusCode) break; }
-            catch (AggregateException) when (i < 100) { }
+            catch (AggregateException) { }
             Thread.Sleep(100);
         }
     }

@@ -282,7 +282,7 @@ public partial class RestApi {
 			Bracket = StageService.TracksideBracket(rv).ToString(),
 			Title = Terms.Trackside(rv.Title),
 			State = state,
-			Note = note ?? (rv.IsComplete && !canEdit ? editReason : null),
+			Note = note ?? (rv.IsComplete && !canEdit ? Terms.Trackside(editReason) : null),
 			Pilots = pilots.Select(p => new StagePilotDto {
 				PilotId = p,
 				Name = name(p),

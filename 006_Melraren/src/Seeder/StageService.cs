@@ -384,6 +384,8 @@ namespace Melraren.Seeder
             var resultsOrder = eventManager.ResultManager.GetOrderedResults(race)
                 .Where(r => r.Pilot != null).Select(r => r.Pilot.ID.ToString())
                 .Where(inRace.Contains).Distinct().ToList();
+            // With none of the stage race's pilots in the results there is nothing usable yet.
+            if (resultsOrder.Count == 0) return resultsOrder;
 
             // Pilots FPVTrackside recorded nothing for rank after everyone it did record.
             foreach (var pilot in stageRacePilots)
@@ -517,7 +519,9 @@ namespace Melraren.Seeder
                 foreach (var raceId in rec.Links.Keys.ToList())
                 {
                     var outcome = ApplyFromTiming(rec, raceId, out var detail);
-                    outcomes[raceId] = outcome;
+                    // A result applied in an earlier pass is kept over the "unchanged" of the passes after it.
+                    if (!(outcomes.TryGetValue(raceId, out var before) && before is TimingOutcome.Applied or TimingOutcome.Updated))
+                        outcomes[raceId] = outcome;
                     // Only Applied and Updated count as movement; Unchanged, Locked or Blocked
                     // results cannot change any later line-up, so repeating would not help.
                     moved |= outcome == TimingOutcome.Applied || outcome == TimingOutcome.Updated;
@@ -920,13 +924,13 @@ namespace Melraren.Seeder
         private Dictionary<string, Channel> PreviousChannels(StageRecord rec, IRaceFormat f, RaceView current)
         {
             var map = new Dictionary<string, Channel>();
-            // Races are walked in ascending round order and later entries overwrite earlier ones,
-            // so a pilot's most recent channel wins; races in the same round as the current one
-            // count too.
-            foreach (var rv in Views(f).Where(r => r.Id != current.Id && r.Round <= current.Round).OrderBy(r => r.Round))
+            // The stage's flown races are walked in the order they were flown and later entries
+            // overwrite earlier ones, so a pilot's most recent channel wins, whichever bracket
+            // (each numbering its rounds from 1) the race was in.
+            var flown = Views(f).Where(r => r.Id != current.Id).Select(r => LinkedRace(rec, r.Id))
+                .Where(race => race != null && race.Started).OrderBy(race => race.Start);
+            foreach (var race in flown)
             {
-                var race = LinkedRace(rec, rv.Id);
-                if (race == null) continue;
                 foreach (var pc in race.PilotChannelsSafe)
                     if (pc.Pilot != null && pc.Channel != null) map[pc.Pilot.ID.ToString()] = pc.Channel;
             }
