@@ -6,7 +6,9 @@ namespace Backend.Tests.Api;
 /// <summary>Each test gets its own host program with a fresh event.</summary>
 public abstract class ApiTest : IDisposable
 {
-    protected readonly HostServer Server = new HostServer();
+    protected readonly HostServer Server;
+
+    protected ApiTest(string startDelaySeconds = "0.3") { Server = new HostServer(startDelaySeconds); }
 
     protected JToken Ok(string method, string path, object body = null, HttpStatusCode status = HttpStatusCode.OK, string token = null) =>
         Server.Ok(method, path, body, status, token);

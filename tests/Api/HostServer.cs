@@ -17,8 +17,6 @@ public sealed class HostServer : IDisposable
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
     public string BaseUrl { get; }
 
-    public HostServer() : this("0.3") { }
-
     public HostServer(string startDelaySeconds)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -162,7 +162,7 @@ namespace Melraren.Api
                         "IDs are GUIDs. Pilots may be referred to by ID or exact name, channels by ID, " +
                         "label (\"R1\") or frequency (\"5658\").\n\n" +
                         "Reads are open to anyone who can reach the web server, except settings and OBS setup. " +
-                        "Changes need a role: **Stages** (run stages), **Operator** (run the event) or " +
+                        "Changes need a role: **Seeder** (run stages), **Operator** (run the event) or " +
                         "**Admin** (everything, including web users). Sign in with POST /auth/login and send " +
                         "`Authorization: Bearer <token>`, or send a web user's API key the same way. The FPVTrackside machine " +
                         "itself acts as Admin unless that is switched off; pages from other websites open in its " +

@@ -73,7 +73,7 @@ namespace Melraren.Api
         /// The codes are documented as stable for programs, so adding or renaming one here changes
         /// the published contract.
         /// </summary>
-        [Doc("Machine-readable code.", Values = new string[] { "bad_request", "unauthorized", "forbidden", "too_many_attempts", "not_found", "method_not_allowed", "conflict", "race_control_disabled", "busy", "internal" })]
+        [Doc("Machine-readable code.", Values = new string[] { "bad_request", "unauthorized", "forbidden", "too_many_attempts", "not_found", "method_not_allowed", "conflict", "race_control_disabled", "busy", "internal", "not_available", "upstream", "obs_unavailable" })]
         public string Code { get; set; }
 
         [Doc("What went wrong, in words.")]

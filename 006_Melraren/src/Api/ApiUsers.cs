@@ -218,7 +218,7 @@ public static class ApiUsers
   public static ApiUser Create(string name, ApiRole role, string password)
   {
     name = CleanName(name);
-    if(role == ApiRole.None) throw ApiException.BadRequest("choose a role: stages, operator or admin");
+    if(role == ApiRole.None) throw ApiException.BadRequest("choose a role: seeder, operator or admin");
     if(!string.IsNullOrEmpty(password)) CheckPassword(password);
     // Hashing happens before taking the lock because PBKDF2 is slow and would block every other
     // caller.
@@ -247,7 +247,7 @@ public static class ApiUsers
       if(name != null && !string.Equals(name, u.Name, StringComparison.OrdinalIgnoreCase)
                       && Find(name) != null)
         throw ApiException.Conflict($"there is already a user called {name}");
-      if(role == ApiRole.None) throw ApiException.BadRequest("choose a role: stages, operator or admin");
+      if(role == ApiRole.None) throw ApiException.BadRequest("choose a role: seeder, operator or admin");
       var before = Copy(u);
       if(name != null)     u.Name = name;
       if(role != null)     u.Role = role.Value;

@@ -80,7 +80,7 @@ public static class AppSettings
         throw ApiException.BadRequest($"'{kv.Name}' is not a field of {g.Name} (see GET /settings)");
       // Sending the mask back means the secret is left unchanged, so a client can return the whole
       // object it read from Get.
-      if(IsSecret(p) && (string)kv.Value == MaskedSecret)
+      if(IsSecret(p) && kv.Value.Type == JTokenType.String && (string)kv.Value == MaskedSecret)
         continue; // echoing the mask back means "leave it as it is"
 
       object newValue;

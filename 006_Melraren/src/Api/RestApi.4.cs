@@ -169,6 +169,13 @@ namespace Melraren.Api
 		{
 			var pilot = PilotRef(r.Param("pilotId"), false);
 			var body = r.BodyAs<PilotPatchRequest>();
+			// The channel is resolved and the externalId checked before any field is set, so a
+			// refused request leaves the pilot as it was.
+			Channel channel = ChannelRef(body.Channel);
+			if (body.ExternalId != null && body.ExternalId.Value != 0 && eventManager.Event.Pilots.Any(p => p != pilot && p.ExternalID == body.ExternalId.Value))
+			{
+				throw ApiException.Conflict("another pilot has externalId " + body.ExternalId.Value);
+			}
 			if (body.Name != null)
 			{
 				string name = body.Name.Trim();
@@ -184,9 +191,6 @@ namespace Melraren.Api
 				}
 				pilot.Name = name;
 			}
-			// The channel is resolved before any field is set, so a bad channel fails the request
-			// before the pilot is changed.
-			Channel channel = ChannelRef(body.Channel);
 			if (body.FirstName != null)
 			{
 				pilot.FirstName = body.FirstName;
@@ -217,10 +221,6 @@ namespace Melraren.Api
 			}
 			if (body.ExternalId != null)
 			{
-				if (body.ExternalId.Value != 0 && eventManager.Event.Pilots.Any(p => p != pilot && p.ExternalID == body.ExternalId.Value))
-				{
-					throw ApiException.Conflict("another pilot has externalId " + body.ExternalId.Value);
-				}
 				pilot.ExternalID = body.ExternalId.Value;
 			}
 			// The pilot is saved and refreshed before the channel change, so SetPilotChannel sees
@@ -308,7 +308,7 @@ namespace Melraren.Api
 		/// </summary>
 		private object ListRaces(ApiRequest r)
 		{
-			IEnumerable<Race> races = RaceManager.Races;
+			IEnumerable<Race> races = RaceManager.Races.Where(x => x.Valid);
 			string state = r.Query["state"];
 			if (!string.IsNullOrEmpty(state))
 			{
@@ -352,6 +352,11 @@ namespace Melraren.Api
 		private object CreateRace(ApiRequest r)
 		{
 			var body = r.BodyAs<RaceCreateRequest>();
+			// Target laps are checked before anything is made, so a bad value adds no round or race.
+			if (body.TargetLaps is < 0 or > 1000)
+			{
+				throw ApiException.BadRequest("targetLaps must be 0-1000");
+			}
 			Round round;
 			if (body.RoundId != null)
 			{
@@ -367,7 +372,7 @@ namespace Melraren.Api
 				// request that fails below still leaves that round behind.
 				round = eventManager.RoundManager.CreateEmptyRound(ParseEventType(body.EventType, eventManager.Event.EventType), null, null);
 			}
-			if (body.MakeCurrent && RaceManager.CurrentRace != null && RaceManager.CurrentRace.Running)
+			if (body.MakeCurrent && RaceManager.CurrentRace != null && (RaceManager.CurrentRace.Running || RaceManager.PreRaceStartDelay))
 			{
 				throw ApiException.Conflict("another race is running, so the new race can't be selected");
 			}

@@ -206,8 +206,60 @@ namespace Melraren.Api
                             if (!channels.Add(channel)) throw ApiException.BadRequest("race " + race.ExternalId + ": two pilots are on " + channel.GetBandChannelText());
                         }
                     }
+                    // What Lineup will make of the seats once the plan's pilots are in, so that a
+                    // plan it would refuse is refused here, before anything is saved: each seat's
+                    // pilot must exist or be makeable, sit once, and get a channel clear of the others.
+                    var seated = new List<object>();
+                    var taken = new List<Channel>();
+                    foreach (var seat in race.Pilots ?? new List<RacePilotRequest>())
+                    {
+                        object who = PlannedPilot(plan, seat.Pilot, out Channel own);
+                        if (seated.Contains(who)) throw ApiException.BadRequest("race " + race.ExternalId + ": " + seat.Pilot.Trim() + " is listed twice");
+                        seated.Add(who);
+                        Func<Channel, bool> isTaken = c => taken.Any(x => x == c || x.InterferesWith(c));
+                        Channel channel = ChannelRef(seat.Channel);
+                        if (channel != null && isTaken(channel)) throw ApiException.BadRequest("race " + race.ExternalId + ": two pilots are on " + channel.GetBandChannelText());
+                        if (channel == null) channel = own != null && !isTaken(own) ? own : eventManager.Channels.FirstOrDefault(c => !isTaken(c));
+                        if (channel == null) throw ApiException.BadRequest("race " + race.ExternalId + ": no free channel for " + seat.Pilot.Trim());
+                        taken.Add(channel);
+                    }
                 }
             }
+        }
+
+        /// <summary>
+        /// Who a seat's pilot reference will be once the plan's pilots are synced, as PilotRef then
+        /// resolves it: a plan pilot, an event or database pilot, or (a name) a pilot made by name.
+        /// A GUID that matches nobody is a 404, as in Lineup. <paramref name="channel"/> is the
+        /// pilot's event channel after the sync, null when not known beforehand.
+        /// </summary>
+        private object PlannedPilot(MeetingPlanRequest plan, string reference, out Channel channel)
+        {
+            var planned = plan.Pilots ?? new List<PlanPilot>();
+            var pilots = eventManager.Event.Pilots.Where(p => p != null).ToList();
+            // The event pilot a plan pilot becomes: by externalId, else by name, as SyncPilot matches.
+            Pilot Target(PlanPilot pp) => pilots.FirstOrDefault(p => p.ExternalID == pp.ExternalId)
+                ?? pilots.FirstOrDefault(p => string.Equals(p.Name, pp.Name.Trim(), StringComparison.OrdinalIgnoreCase));
+            string s = reference.Trim();
+            bool isExt = TryExternalRef(s, out int ext), isId = Guid.TryParse(s, out Guid id);
+            var byPlan = isExt ? planned.FirstOrDefault(pp => pp.ExternalId == ext)
+                : isId ? null : planned.FirstOrDefault(pp => string.Equals(pp.Name.Trim(), s, StringComparison.OrdinalIgnoreCase));
+            if (byPlan != null)
+            {
+                var target = Target(byPlan);
+                channel = ChannelRef(byPlan.Channel) ?? (target != null ? eventManager.GetChannel(target) : null);
+                return byPlan;
+            }
+            var existing = isExt ? pilots.FirstOrDefault(p => p.ExternalID == ext)
+                : isId ? eventManager.GetPilot(id) ?? AllPilots().FirstOrDefault(p => p.ID == id) ?? throw ApiException.NotFound("pilot '" + reference + "'")
+                : pilots.FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase));
+            if (existing == null)
+            {
+                channel = null;
+                return s.ToLowerInvariant();
+            }
+            channel = eventManager.GetChannel(existing);
+            return (object)planned.FirstOrDefault(pp => Target(pp) == existing) ?? existing;
         }
 
         private SyncItemDto SyncPilot(PlanPilot pp, bool dry)

@@ -61,7 +61,7 @@ namespace Melraren.Api
             Add(new ApiRoute
             {
                 Method = "POST", Template = "auth/password", Tag = "Access", Summary = "Change my password",
-                Description = "For a signed-in user (session or API key). Ends every other session of that user.",
+                Description = "For a signed-in user (session or API key). Ends every session of that user, the caller's included.",
                 RequestType = typeof(PasswordChangeRequest), ResponseType = typeof(OkDto),
                 Writes = true, Role = ApiRole.Seeder, OffUIThread = true, Handler = ChangeOwnPassword
             });
@@ -72,7 +72,7 @@ namespace Melraren.Api
                   handler: r => ApiUsers.List().Select(ToDto).ToList());
             Admin("POST", "users", tag: "Access", summary: "Add a web user",
                   request: typeof(UserCreateRequest), response: typeof(UserDto), status: 201,
-                  description: "`role` is `stages`, `operator` or `admin`. A user without a password can only use API keys.",
+                  description: "`role` is `seeder`, `operator` or `admin`. A user without a password can only use API keys.",
                   handler: r =>
                   {
                       var body = r.BodyAs<UserCreateRequest>();
@@ -148,7 +148,7 @@ namespace Melraren.Api
             {
                 ["POST auth/login"] = "{ \"name\": \"Alex\", \"password\": \"correct horse battery\" }",
                 ["POST users"] = "{ \"name\": \"Alex\", \"role\": \"operator\", \"password\": \"correct horse battery\" }",
-                ["PATCH users/{userId}"] = "{ \"role\": \"stages\" }",
+                ["PATCH users/{userId}"] = "{ \"role\": \"seeder\" }",
                 ["POST users/{userId}/keys"] = "{ \"label\": \"Club dashboard\" }",
                 ["PATCH access"] = "{ \"trustThisMachine\": false }"
             });
@@ -261,8 +261,8 @@ namespace Melraren.Api
                 throw new ApiException(403, "forbidden", "the current password is wrong");
 
             // The nulls leave the name, role and disabled flag as they are, and only the password
-            // changes. Ending the user's other sessions is described on the route and is left to
-            // ApiUsers.Update.
+            // changes. Ending the user's sessions, this one included, is described on the route and
+            // is left to ApiUsers.Update.
             ApiUsers.Update(user.Id.ToString(), null, null, body.NewPassword, null);
             LogAccess(r, user.Name + " changed their password");
             return new OkDto { Ok = true, Message = "Password changed. Sign in again." };
@@ -290,7 +290,7 @@ namespace Melraren.Api
             new RoleDto { Key = "seeder", Name = "Seeder",
                           Description = "Run Seeder stages: create them, send races to FPVTrackside, enter, reset and lock stage results." },
             new RoleDto { Key = "operator", Name = "Operator",
-                          Description = "Run the event: pilots, rounds, races, laps, race control, sound, OBS scenes and the on-screen view, plus everything Stages can do." },
+                          Description = "Run the event: pilots, rounds, races, laps, race control, sound, OBS scenes and the on-screen view, plus everything Seeder can do." },
             new RoleDto { Key = "admin", Name = "Admin",
                           Description = "Everything: also settings, OBS setup, menu commands, opening other events, and web users." }
         };
