@@ -9,10 +9,19 @@ public abstract class Camera
 {
 	/// <summary>
 	/// Changing View or Projection requires rebuilding BoundingFrustum from View * Projection, or
-	/// culling uses stale bounds.
+	/// culling uses stale bounds; setting Projection rebuilds it.
 	/// </summary>
 	public Matrix View { get; protected set; }
-	public Matrix Projection { get; protected set; }
+	private Matrix projection;
+	public Matrix Projection
+	{
+		get { return projection; }
+		protected set
+		{
+			projection = value;
+			BoundingFrustum = new BoundingFrustum(View * projection);
+		}
+	}
 	public GraphicsDevice GraphicsDevice { get; protected set; }
 	public Vector3 Position { get; protected set; }
 	public Vector3 TargetPosition { get; protected set; }

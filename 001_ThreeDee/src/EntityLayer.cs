@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -83,8 +84,9 @@ public class EntityLayer : Layer
 			foreach (var e in Entities)
 			{
 				// Only entities wholly outside the frustum are skipped; intersecting ones are
-				// drawn.
-				if (Camera.BoundingFrustum.Contains(e.BoundingBox) != ContainmentType.Disjoint)
+				// drawn. The model-space box is moved into the world first.
+				var box = ModelHelper.CreateBoundingBox(e.BoundingBox.GetCorners().Select(c => Vector3.Transform(c, e.Transform * World)));
+				if (Camera.BoundingFrustum.Contains(box) != ContainmentType.Disjoint)
 				{
 					e.Draw(Renderer, Camera, World);
 				}

@@ -69,8 +69,8 @@ internal class ModelBatch
 						graphicsDevice.DrawIndexedPrimitives(
 							PrimitiveType.TriangleList,
 							part.VertexOffset,
-							0,
-							part.NumVertices
+							part.StartIndex,
+							part.PrimitiveCount
 						);
 					}
 				}

@@ -29,6 +29,10 @@ namespace ThreeDee.Entities {
                 // the ground.
                 base.Transform = Target.Transform;
                 GraphicsDevice graphics = drawer.Graphics;
+                // Models queued so far are drawn first, and the handles then at once, so that the
+                // box and handles go over them.
+                (drawer as BatchModelRenderer)?.Flush();
+                drawer = new ModelRenderer(graphics);
                 DepthStencilState dss = graphics.DepthStencilState;
                 // With depth testing off, the highlight box and handles show through the course
                 // geometry.

@@ -64,13 +64,15 @@ namespace ThreeDee.Entities {
                     tangent.Normalize();
 
                     var arrow = new Arrow(GraphicsDevice, s.Color);
-                    // Turns forward onto the tangent. A tangent parallel to forward gives a zero
-                    // axis and the arrow keeps its default facing, even when the tangent points
-                    // backwards.
+                    // Turns forward onto the tangent. A tangent straight ahead keeps the default
+                    // facing; one straight back has no cross product and turns half about up.
                     var axis = Vector3.Cross(Vector3.Forward, tangent);
+                    var product = MathHelper.Clamp(Vector3.Dot(Vector3.Forward, tangent), -1, 1);
+                    if (axis == Vector3.Zero && product < 0) {
+                        axis = Vector3.Up;
+                    }
                     if (axis != Vector3.Zero) {
                         axis.Normalize();
-                        var product = Vector3.Dot(Vector3.Forward, tangent);
                         arrow.Transform = Matrix.CreateFromAxisAngle(axis, (float)Math.Acos(product));
                     }
                     arrow.Position = point;

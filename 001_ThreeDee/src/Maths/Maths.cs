@@ -84,9 +84,10 @@ namespace ThreeDee.Maths
             direction.Normalize();
             up.Normalize();
 
-             // Right is built from direction and up; if up is not perpendicular to direction, the
-             // basis is not orthonormal.
-             Vector3 right = Vector3.Cross(direction, up);
+             // The three-argument overload takes the left vector (up x direction), as the
+             // one-argument overload builds it; if up is not perpendicular to direction, the basis
+             // is not orthonormal.
+             Vector3 right = Vector3.Cross(up, direction);
             right.Normalize();
 
             return FaceDirection(direction, up, right);

@@ -215,7 +215,9 @@ namespace ThreeDee.Nodes
             {
                 try
                 {
-                    if(GraphicsDevice != null)
+                    // Without a render target, SetRenderTarget would select the back buffer and the
+                    // clear would wipe it.
+                    if(GraphicsDevice != null && RenderTarget != null)
                     {
                         GraphicsDevice.SetRenderTarget(RenderTarget);
                         GraphicsDevice.Clear(ClearColor);
@@ -234,7 +236,7 @@ namespace ThreeDee.Nodes
                 {
                     // Always restores the back buffer and marks the frame drawn, even after a
                     // failure.
-                    GraphicsDevice.SetRenderTarget(null);
+                    GraphicsDevice?.SetRenderTarget(null);
                     DrawnToTexture = true;
                 }
             }

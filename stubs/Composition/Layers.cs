@@ -1,0 +1,95 @@
+// Stand-in for the host program's Composition layers: a Layer is updated and drawn once a frame
+// by whoever holds it; a CompositorLayer holds a tree of nodes and runs their pre-processing.
+using Composition.Nodes;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Tools;
+
+namespace Composition.Layers
+{
+    public class Layer : IDisposable
+    {
+        public Layer() { }
+
+        public void Update(GameTime gameTime) => OnUpdate(gameTime);
+
+        public void Draw() => OnDraw();
+
+        /// <summary>Work a layer does off screen before the frame is drawn (render targets); none by default.</summary>
+        public virtual void PreProcess() { }
+
+        protected virtual void OnUpdate(GameTime gameTime) { }
+
+        protected virtual void OnDraw() { }
+
+        public virtual void Dispose() { }
+    }
+
+    /// <summary>
+    /// Lays out, updates and draws its node tree over the whole viewport. Nodes that asked for
+    /// pre-processing get it in PreProcess, before the frame is drawn, on the graphics thread.
+    /// </summary>
+    public class CompositorLayer : Layer
+    {
+        private readonly List<IPreProcessable> preProcess = new List<IPreProcessable>();
+        private readonly Drawer drawer;
+        private bool needsLayout = true;
+
+        public GraphicsDevice GraphicsDevice { get; }
+        public Node Root { get; }
+
+        public CompositorLayer(GraphicsDevice graphicsDevice)
+        {
+            GraphicsDevice = graphicsDevice;
+            drawer = new Drawer(graphicsDevice);
+            Root = new Node();
+            Root.SetCompositorLayer(this);
+        }
+
+        public void RequestLayout() => needsLayout = true;
+
+        /// <summary>Queues the node's pre-processing for the next draw.</summary>
+        public void PreProcess(IPreProcessable node, bool force)
+        {
+            lock (preProcess) if (force || !preProcess.Contains(node)) preProcess.Add(node);
+        }
+
+        protected override void OnUpdate(GameTime gameTime)
+        {
+            if (needsLayout)
+            {
+                needsLayout = false;
+                var viewport = GraphicsDevice.Viewport;
+                Root.Layout(new RectangleF(viewport.X, viewport.Y, viewport.Width, viewport.Height));
+            }
+            Update(Root, gameTime);
+        }
+
+        private static void Update(Node node, GameTime gameTime)
+        {
+            if (node is IUpdateableNode updateable) updateable.Update(gameTime);
+            foreach (var child in node.Children) Update(child, gameTime);
+        }
+
+        /// <summary>Runs the queued pre-processing; the host calls this before it starts drawing the frame.</summary>
+        public override void PreProcess()
+        {
+            IPreProcessable[] queued;
+            lock (preProcess)
+            {
+                queued = preProcess.Distinct().ToArray();
+                preProcess.Clear();
+            }
+            foreach (var node in queued) node.PreProcess(drawer);
+        }
+
+        protected override void OnDraw()
+        {
+            drawer.Begin();
+            Root.Draw(drawer, 1);
+            drawer.End();
+        }
+
+        public override void Dispose() => Root.Dispose();
+    }
+}
