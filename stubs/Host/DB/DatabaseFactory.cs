@@ -89,7 +89,7 @@ namespace DB
                 if (!Guid.TryParse(dir.Name, out Guid id)) continue;
                 var ev = Loaded(id)?.Event;
                 if (ev == null) continue;
-                yield return new SimpleEvent { ID = ev.ID, Name = ev.Name, Start = ev.Start, Enabled = ev.Enabled, PilotsRegistered = ev.PilotChannels.Count };
+                yield return new SimpleEvent { ID = ev.ID, Name = ev.Name, Start = ev.Start, Enabled = ev.Enabled, IsGQ = ev.IsGQ, PilotsRegistered = ev.PilotChannels.Count };
             }
         }
 
@@ -199,6 +199,19 @@ namespace DB
             var data = item is Event ev ? factory.Loaded(ev.ID) ?? new DatabaseFactory.EventData { Event = ev } : factory.Loaded(eventId);
             if (data == null) throw new InvalidOperationException("no event " + eventId + " to save into");
             factory.SaveEvent(data);
+        }
+
+        public void Upsert<T>(T item) => Update(item);
+
+        public T GetObject<T>(Guid id) => All<T>().FirstOrDefault(x => x is BaseObject b && b.ID == id);
+
+        /// <summary>Deletes records shared by all events (such as supporters), matched by ID.</summary>
+        public void Delete<T>(IEnumerable<T> items)
+        {
+            var ids = items.OfType<BaseObject>().Select(b => b.ID).ToHashSet();
+            var table = factory.Table<T>();
+            lock (table) table.RemoveAll(x => x is BaseObject b && ids.Contains(b.ID));
+            factory.SaveTable<T>();
         }
 
         public IEnumerable<SimpleEvent> GetSimpleEvents() => factory.SimpleEvents().ToArray();

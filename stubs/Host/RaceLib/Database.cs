@@ -7,6 +7,11 @@ namespace RaceLib
         IEnumerable<T> All<T>();
         void Update<T>(T item);
         IEnumerable<SimpleEvent> GetSimpleEvents();
+        /// <summary>Adds the record, or saves it when it is already there.</summary>
+        void Upsert<T>(T item);
+        /// <summary>The record with that ID; null when there is none.</summary>
+        T GetObject<T>(Guid id);
+        void Delete<T>(IEnumerable<T> items);
     }
 
     public static class DatabaseFactory
@@ -19,5 +24,8 @@ namespace RaceLib
 
         /// <summary>Guid.Empty opens the records shared by all events (the pilot database and the event list).</summary>
         public static IDatabase Open(Guid eventId) => Factory.Open(eventId);
+
+        /// <summary>The records shared by all events.</summary>
+        public static IDatabase Open() => Open(Guid.Empty);
     }
 }

@@ -63,8 +63,33 @@ namespace RaceLib
         public Channel[] Channels { get; set; } = Channel.AllChannels.Where(c => c.Band == Band.Raceband).ToArray();
         public List<PilotChannel> PilotChannels { get; set; } = new List<PilotChannel>();
         public List<Round> Rounds { get; set; } = new List<Round>();
+        public Club Club { get; set; }
+        public int ExternalID { get; set; }
+        public bool SyncWithMultiGP { get; set; }
+        /// <summary>A Global Qualifier event.</summary>
+        public bool IsGQ { get; set; }
 
         public IEnumerable<Pilot> Pilots => PilotChannels.Select(pc => pc.Pilot);
+    }
+
+    public class Club : BaseObject
+    {
+        public string Name { get; set; }
+    }
+
+    /// <summary>A supporter shown in the host, with a thumbnail.</summary>
+    public class Patreon : BaseObject
+    {
+        public string Name { get; set; }
+        public string ThumbURL { get; set; }
+        public string ThumbFilename { get; set; }
+    }
+
+    public class Sponsor : BaseObject
+    {
+        public string Name { get; set; }
+        /// <summary>The sponsor's image file.</summary>
+        public string Filename { get; set; }
     }
 
     /// <summary>An event as the event list shows it.</summary>
@@ -74,6 +99,7 @@ namespace RaceLib
         public string Name { get; set; }
         public DateTime Start { get; set; }
         public bool Enabled { get; set; }
+        public bool IsGQ { get; set; }
         public int PilotsRegistered { get; set; }
     }
 

@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using RaceLib;
+
+namespace Backend.Tests.Sync;
+
+/// <summary>The stand-in website in its own process on a free loopback port, with two clubs, their users and an event each.</summary>
+public sealed class WebsiteServer : IDisposable
+{
+    public static readonly Guid WingClub = Guid.NewGuid(), OtherClub = Guid.NewGuid(), ClubNight = Guid.NewGuid(), OtherNight = Guid.NewGuid();
+    public static readonly Guid Ann = Guid.NewGuid(), Ben = Guid.NewGuid();
+
+    private readonly Process process;
+
+    public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "website-" + Guid.NewGuid().ToString("N"));
+    public string Url { get; }
+
+    public WebsiteServer()
+    {
+        Directory.CreateDirectory(Path.Combine(DataDirectory, "records"));
+        Write("users.json", new JArray(User("ann", "secret", WingClub), User("bob", "hunter2", OtherClub)));
+        Write("clubs.json", new JArray(new JObject { ["ID"] = WingClub, ["Name"] = "Wing Club" }, new JObject { ["ID"] = OtherClub, ["Name"] = "Other Club" }));
+        Channel r1 = Channel.AllChannels.First(c => c.GetBandChannelText() == "R1"), r2 = Channel.AllChannels.First(c => c.GetBandChannelText() == "R2");
+        Write("records/Event.json", new JArray(
+            new JObject
+            {
+                ["ID"] = ClubNight, ["Name"] = "Club Night", ["Start"] = new DateTime(2026, 12, 1), ["Laps"] = 5, ["Pblaps"] = 2, ["ClubID"] = WingClub,
+                ["Channels"] = new JArray(new JObject { ["Channel"] = r1.ID }, new JObject { ["Channel"] = r2.ID }),
+                ["PilotChannels"] = new JArray(Seat(Ann, "Ann", r2), Seat(Ben, "Ben", r1)),
+            },
+            new JObject { ["ID"] = OtherNight, ["Name"] = "Other Night", ["ClubID"] = OtherClub }));
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Website.dll"), "--data", DataDirectory, "--listen", Url }) start.ArgumentList.Add(arg);
+        process = Process.Start(start)!;
+        using var client = new HttpClient();
+        for (int i = 0; ; i++)
+        {
+            try { client.GetAsync(Url).Wait(); break; }
+            catch (AggregateException) when (i < 300 && !process.HasExited) { Thread.Sleep(100); }
+        }
+    }
+
+    private static JObject User(string name, string password, Guid club) => new JObject { ["Name"] = name, ["Password"] = password, ["ClubID"] = club };
+
+    private static JObject Seat(Guid pilot, string name, Channel channel) =>
+        new JObject { ["ID"] = pilot, ["Channel"] = channel.ID, ["Pilot"] = new JObject { ["ID"] = pilot, ["Name"] = name } };
+
+    public void Write(string file, JArray items) => File.WriteAllText(Path.Combine(DataDirectory, file), items.ToString());
+
+    public void Dispose()
+    {
+        try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { }
+        try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
+    }
+}
