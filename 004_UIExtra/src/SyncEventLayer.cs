@@ -37,12 +37,13 @@ namespace UIExtra
 			// synchroniser was supplied.
 			if (EventManager.Event.SyncWithMultiGP)
 			{
-				if(syncs.Any(s => s.SyncType == SyncType.MultiGP))
+				if(syncs.Any(s => s?.SyncType == SyncType.MultiGP))
 				{
 					eventManager.ExternalRaceProviders = new ExternalRaceProvider[] { new MultiGPRaceProvider(SyncManager) };
 				}
 			}
-			CanSyncDown = syncs.Any(s => s.CanSyncDownRoundRaces);
+			// A service without a synchroniser is handed in as null.
+			CanSyncDown = syncs.Any(s => s != null && s.CanSyncDownRoundRaces);
 
 			SyncButton = new SyncButtonNode(SyncManager, eventManager);
 			SyncButton.ImageNode.Tint = Theme.Current.RightControls.Text.XNA;
@@ -77,7 +78,7 @@ namespace UIExtra
 			{
 				MenuButton.OpenMultiGPSite += () =>
 				{
-					DataTools.StartBrowser("https://www.multigp.com/races/view/?race=" + eventManager.Event.ExternalID.ToString() + "/");
+					DataTools.StartBrowser("https://www.multigp.com/races/view/?race=" + eventManager.Event.ExternalID.ToString());
 				};
 			}
 			foreach (var sync in SyncManager.ActiveSynchronisers)

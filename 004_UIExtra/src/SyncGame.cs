@@ -209,7 +209,7 @@ namespace UIExtra
 			base.EventSelected(ed);
 		}
 
-		protected override void OnStartEvent(EventManager eventManager, Event selectedEvent)
+		protected override void OnStartEvent(EventManager eventManager, RaceLib.Event selectedEvent)
 		{
 			base.OnStartEvent(eventManager, selectedEvent);
 		}
@@ -229,9 +229,10 @@ namespace UIExtra
 			loadingLayer.WorkQueue.Enqueue("Checking for newer version", () =>
 			{
 				// Loading is unblocked so popups raised here can be answered, then blocked again
-				// at the end.
+				// at the end, however the check ends.
 				loadingLayer.BlockOnLoading = false;
-
+				try
+				{
 				int NoPilotsReg;
 				using (var database = DatabaseFactory.Open())
 				{
@@ -268,8 +269,11 @@ namespace UIExtra
 				{
 					Popuper.PopupMessage("This release of FPVTrackside has been disabled. Please visit the FPVTrackside website for more information", DownloadsPage);
 				}
-
-				loadingLayer.BlockOnLoading = true;
+				}
+				finally
+				{
+					loadingLayer.BlockOnLoading = true;
+				}
 			});
 			loadingLayer.WorkQueue.Enqueue("Uploading Crash Log", () =>
 			{
@@ -300,6 +304,7 @@ namespace UIExtra
 					using (var database = DatabaseFactory.Open())
 					using (WebClient client = new WebClient())
 					{
+						Directory.CreateDirectory(System.IO.Path.Combine(PlatformTools.WorkingDirectory.FullName, "patreons"));
 						database.Delete(database.All<Patreon>());
 						foreach (var webPatreon in patreons)
 						{

@@ -28,6 +28,19 @@ namespace Composition
 
     public class PlatformTools
     {
+        /// <summary>Where the program keeps its own files (theme, profiles, images).</summary>
+        public DirectoryInfo WorkingDirectory { get; }
+        /// <summary>The extension of this platform's installers.</summary>
+        public string InstallerExtension { get; }
+
+        public PlatformTools() : this(new DirectoryInfo(Directory.GetCurrentDirectory()), ".deb") { }
+
+        public PlatformTools(DirectoryInfo workingDirectory, string installerExtension)
+        {
+            WorkingDirectory = workingDirectory;
+            InstallerExtension = installerExtension;
+        }
+
         /// <summary>Text is drawn by the host renderer, which is not here; this one draws nothing.</summary>
         public virtual ITextRenderer CreateTextRenderer() => new PlainTextRenderer();
     }

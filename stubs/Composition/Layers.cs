@@ -11,6 +11,9 @@ namespace Composition.Layers
     {
         public Layer() { }
 
+        /// <summary>The stack the layer is in; null while it is in none.</summary>
+        public LayerStack LayerStack { get; internal set; }
+
         public void Update(GameTime gameTime) => OnUpdate(gameTime);
 
         public void Draw() => OnDraw();
@@ -23,6 +26,47 @@ namespace Composition.Layers
         protected virtual void OnDraw() { }
 
         public virtual void Dispose() { }
+    }
+
+    /// <summary>The layers of the screen, bottom first: updated and drawn in that order.</summary>
+    public class LayerStack : IDisposable
+    {
+        private readonly List<Layer> layers = new List<Layer>();
+
+        public IEnumerable<Layer> Layers { get { lock (layers) return layers.ToArray(); } }
+
+        public T GetLayer<T>() where T : Layer => Layers.OfType<T>().FirstOrDefault();
+
+        public void Add(Layer layer) => Insert(int.MaxValue, layer);
+
+        public void AddBelow<T>(Layer layer) where T : Layer => Insert(IndexOf<T>(), layer);
+
+        public void AddAbove<T>(Layer layer) where T : Layer => Insert(IndexOf<T>() + 1, layer);
+
+        private int IndexOf<T>() { lock (layers) return layers.FindIndex(l => l is T); }
+
+        private void Insert(int index, Layer layer)
+        {
+            lock (layers) layers.Insert(index < 0 ? layers.Count : Math.Min(index, layers.Count), layer);
+            layer.LayerStack = this;
+        }
+
+        public void Remove(Layer layer)
+        {
+            lock (layers) layers.Remove(layer);
+            layer.LayerStack = null;
+        }
+
+        public void Update(GameTime gameTime) { foreach (var layer in Layers) layer.Update(gameTime); }
+
+        /// <summary>Every layer's off-screen work first, then the layers bottom up.</summary>
+        public void Draw()
+        {
+            foreach (var layer in Layers) layer.PreProcess();
+            foreach (var layer in Layers) layer.Draw();
+        }
+
+        public void Dispose() { foreach (var layer in Layers) layer.Dispose(); }
     }
 
     /// <summary>

@@ -27,6 +27,9 @@ namespace Composition.Nodes
         public RectangleF BoundsF { get; private set; }
         public Rectangle Bounds => BoundsF.ToRectangle();
         public bool Visible { get; set; } = true;
+        public float Alpha { get; set; } = 1;
+        /// <summary>Whether the node draws at all.</summary>
+        public virtual bool Drawable => Visible;
 
         public void AddChild(Node node)
         {
@@ -71,9 +74,12 @@ namespace Composition.Nodes
 
         public virtual void Draw(Drawer id, float parentAlpha)
         {
-            if (!Visible) return;
-            foreach (var child in Children) child.Draw(id, parentAlpha);
+            if (!Drawable) return;
+            foreach (var child in Children) child.Draw(id, parentAlpha * Alpha);
         }
+
+        /// <summary>The layer of that type in the stack this node's layer is in.</summary>
+        public T GetLayer<T>() where T : Layer => CompositorLayer?.LayerStack?.GetLayer<T>();
 
         public virtual void Dispose()
         {
@@ -81,16 +87,63 @@ namespace Composition.Nodes
         }
     }
 
+    public class TextStyle
+    {
+        public Color TextColor { get; set; }
+    }
+
     /// <summary>A node with text. Drawing text is the host renderer's work, which is not here: the text is kept, not drawn.</summary>
     public class TextNode : Node
     {
         public string Text { get; set; }
-        public Color TextColor { get; set; }
+        public TextStyle Style { get; } = new TextStyle();
 
         public TextNode(string text, Color textColor)
         {
             Text = text;
-            TextColor = textColor;
+            Style.TextColor = textColor;
         }
+    }
+
+    /// <summary>A node showing an image; loading images is the host renderer's work, which is not here: the image is named, not drawn.</summary>
+    public class ImageNode : Node
+    {
+        public string ImagePath { get; }
+        public Color Tint { get; set; } = Color.White;
+
+        public ImageNode(string imagePath) { ImagePath = imagePath; }
+    }
+
+    /// <summary>A button of an image over a line of text; Click is what a mouse click on it does.</summary>
+    public class IconButtonNode : Node
+    {
+        public ImageNode ImageNode { get; }
+        public TextNode TextNode { get; }
+        public Tools.ToolColor Background { get; }
+        public Color Hover { get; }
+        public string Text { get => TextNode.Text; set => TextNode.Text = value; }
+
+        public event Action<Input.MouseInputEvent> OnClick;
+
+        public IconButtonNode(string imagePath, string text, Tools.ToolColor background, Color hover, Color textColor, float textHeight)
+        {
+            Background = background;
+            Hover = hover;
+            ImageNode = new ImageNode(imagePath) { RelativeBounds = new RectangleF(0, 0, 1, 1 - textHeight) };
+            TextNode = new TextNode(text, textColor) { RelativeBounds = new RectangleF(0, 1 - textHeight, 1, textHeight) };
+            AddChild(ImageNode);
+            AddChild(TextNode);
+        }
+
+        public void Click(Input.MouseInputEvent mouseInputEvent) => OnClick?.Invoke(mouseInputEvent);
+    }
+
+    public class ProgressBarNode : Node
+    {
+        public Color Color { get; }
+        /// <summary>How far along, 0 to 1.</summary>
+        public float Progress { get; set; }
+
+        public ProgressBarNode(Color color) { Color = color; }
     }
 }

@@ -6,7 +6,10 @@ using RaceLib;
 
 namespace Backend.Tests.Sync;
 
-/// <summary>The stand-in website in its own process on a free loopback port, with two clubs, their users and an event each.</summary>
+/// <summary>
+/// The stand-in website in its own process on a free loopback port, with two clubs, their users and
+/// an event each, a newer release, a supporter and a sponsor.
+/// </summary>
 public sealed class WebsiteServer : IDisposable
 {
     public static readonly Guid WingClub = Guid.NewGuid(), OtherClub = Guid.NewGuid(), ClubNight = Guid.NewGuid(), OtherNight = Guid.NewGuid();
@@ -19,7 +22,21 @@ public sealed class WebsiteServer : IDisposable
 
     public WebsiteServer()
     {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+        listener.Stop();
         Directory.CreateDirectory(Path.Combine(DataDirectory, "records"));
+        Directory.CreateDirectory(Path.Combine(DataDirectory, "files", "sponsors"));
+        Directory.CreateDirectory(Path.Combine(DataDirectory, "files", "thumbs", "2026"));
+        File.WriteAllText(Path.Combine(DataDirectory, "files", "sponsors", "props.png"), "props logo");
+        File.WriteAllText(Path.Combine(DataDirectory, "files", "thumbs", "2026", "gerry.png"), "gerry's face");
+        Write("records/WebPatreon.json", new JArray(new JObject { ["ID"] = Guid.NewGuid(), ["Name"] = "Generous Gerry", ["ThumbURL"] = Url + "thumbs/2026/gerry.png" }));
+        Write("records/WebSponsor.json", new JArray(new JObject { ["ID"] = Guid.NewGuid(), ["Name"] = "Props Inc", ["Filename"] = "/sponsors/props.png" }));
+        Write("releases.json", new JArray(new JObject
+        {
+            ["Version"] = "9.0.0", ["FileVersions"] = new JArray("9.0.0.5"), ["Installers"] = new JObject { ["Windows"] = new JArray("setup-9.0.0.5.deb") }, ["Disabled"] = false,
+        }));
         Write("users.json", new JArray(User("ann", "secret", WingClub), User("bob", "hunter2", OtherClub)));
         Write("clubs.json", new JArray(new JObject { ["ID"] = WingClub, ["Name"] = "Wing Club" }, new JObject { ["ID"] = OtherClub, ["Name"] = "Other Club" }));
         Channel r1 = Channel.AllChannels.First(c => c.GetBandChannelText() == "R1"), r2 = Channel.AllChannels.First(c => c.GetBandChannelText() == "R2");
@@ -32,10 +49,6 @@ public sealed class WebsiteServer : IDisposable
             },
             new JObject { ["ID"] = OtherNight, ["Name"] = "Other Night", ["ClubID"] = OtherClub }));
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-        listener.Stop();
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Website.dll"), "--data", DataDirectory, "--listen", Url }) start.ArgumentList.Add(arg);
         process = Process.Start(start)!;

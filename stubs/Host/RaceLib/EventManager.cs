@@ -2,6 +2,11 @@
 // channels and pilots, and the managers that run its rounds, races, results and lap records.
 namespace RaceLib
 {
+    /// <summary>A system outside the host that an event's races come from.</summary>
+    public abstract class ExternalRaceProvider
+    {
+    }
+
     public class EventManager : IDisposable
     {
         private readonly DB.DatabaseFactory.EventData data;
@@ -14,6 +19,8 @@ namespace RaceLib
         public RoundManager RoundManager { get; }
         public ResultManager ResultManager { get; }
         public LapRecordManager LapRecordManager { get; }
+        /// <summary>Other systems the event's races come from.</summary>
+        public ExternalRaceProvider[] ExternalRaceProviders { get; set; } = new ExternalRaceProvider[0];
 
         public EventManager(Guid eventId)
         {

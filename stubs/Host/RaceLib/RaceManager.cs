@@ -13,6 +13,9 @@ namespace RaceLib
         private readonly DB.DatabaseFactory.EventData data;
 
         public event Action<Race> OnRaceEnd;
+        public event Action<Race> OnRaceCreated;
+        public event Action<Race> OnRaceChanged;
+        public event Action<Race> OnRaceRemoved;
 
         /// <summary>How long the start countdown runs before a race goes live.</summary>
         public TimeSpan StartDelay { get; set; } = TimeSpan.FromSeconds(1);
@@ -113,6 +116,7 @@ namespace RaceLib
                 data.Races.Add(race);
             }
             eventManager.Save(race);
+            OnRaceCreated?.Invoke(race);
             return race;
         }
 
@@ -124,6 +128,7 @@ namespace RaceLib
                 race.PilotChannels.AddRange(pilots.Select(t => new RacePilotChannel { Pilot = t.Item1, Channel = t.Item2 }));
             }
             eventManager.Save(race);
+            OnRaceChanged?.Invoke(race);
         }
 
         /// <summary>Marks the race deleted.</summary>
@@ -132,6 +137,7 @@ namespace RaceLib
             race.Valid = false;
             if (race == CurrentRace) CurrentRace = null;
             eventManager.Save(race);
+            OnRaceRemoved?.Invoke(race);
         }
 
         /// <summary>Clears the race's laps and timing so it can be run again.</summary>

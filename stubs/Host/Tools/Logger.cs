@@ -11,6 +11,7 @@ namespace Tools
         public static LogFile Sync { get; } = new LogFile("Sync");
         public static LogFile Sound { get; } = new LogFile("Sound");
         public static LogFile OBS { get; } = new LogFile("OBS");
+        public static LogFile UI { get; } = new LogFile("UI");
         public static LogFile CrashLogger { get; } = new LogFile("Crash");
     }
 
