@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -19,11 +18,7 @@ public sealed class HostServer : IDisposable
 
     public HostServer(string startDelaySeconds)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        BaseUrl = "http://localhost:" + port + "/";
+        BaseUrl = Processes.FreeLoopbackUrl();
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "HostProgram.dll"), "--data", DataDirectory, "--listen", BaseUrl, "--start-delay", startDelaySeconds },
@@ -35,10 +30,14 @@ public sealed class HostServer : IDisposable
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        // Requests wait until it says it listens: .NET's HttpListener can fail to start when a
+        // connection arrives while it is starting.
         for (int i = 0; ; i++)
         {
             if (process.HasExited || i == 300) throw new InvalidOperationException("the host program did not start:\n" + output);
-            try { if (client.GetAsync(BaseUrl + "api/v1").Result.IsSuccessStatusCode) break; }
+            bool listening;
+            lock (output) listening = output.ToString().Contains("Listening on");
+            try { if (listening && client.GetAsync(BaseUrl + "api/v1").Result.IsSuccessStatusCode) break; }
             catch (AggregateException) { }
             Thread.Sleep(100);
         }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using RaceLib;
 
@@ -22,10 +20,7 @@ public sealed class WebsiteServer : IDisposable
 
     public WebsiteServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-        listener.Stop();
+        Url = Processes.FreeLoopbackUrl();
         Directory.CreateDirectory(Path.Combine(DataDirectory, "records"));
         Directory.CreateDirectory(Path.Combine(DataDirectory, "files", "sponsors"));
         Directory.CreateDirectory(Path.Combine(DataDirectory, "files", "thumbs", "2026"));
@@ -52,12 +47,10 @@ public sealed class WebsiteServer : IDisposable
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Website.dll"), "--data", DataDirectory, "--listen", Url }) start.ArgumentList.Add(arg);
         process = Process.Start(start)!;
-        using var client = new HttpClient();
-        for (int i = 0; ; i++)
-        {
-            try { client.GetAsync(Url).Wait(); break; }
-            catch (AggregateException) when (i < 300 && !process.HasExited) { Thread.Sleep(100); }
-        }
+        // It says when it listens; nothing connects before that (see HostServer).
+        if (process.StandardOutput.ReadLine()?.StartsWith("Website on") != true) throw new InvalidOperationException("the website did not start: " + process.StandardError.ReadToEnd());
+        _ = process.StandardOutput.ReadToEndAsync();
+        _ = process.StandardError.ReadToEndAsync();
     }
 
     private static JObject User(string name, string password, Guid club) => new JObject { ["Name"] = name, ["Password"] = password, ["ClubID"] = club };

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using StbImageSharp;
 
@@ -13,15 +12,7 @@ public sealed class TrackViewRun
     public TrackViewRun(params string[] args)
     {
         string png = Path.Combine(Path.GetTempPath(), "trackview-" + Guid.NewGuid().ToString("N") + ".png");
-        var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
-        foreach (var arg in new[] { "-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "ThreeDeeExample.dll"), "--out", png }.Concat(args))
-            start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(120_000) || process.ExitCode != 0 || !File.Exists(png))
-            throw new InvalidOperationException("the track view example failed:\n" + output + error.Result);
-        Report = JObject.Parse(output.Trim().Split('\n').Last());
+        Report = Processes.RunUnderXvfb("ThreeDeeExample.dll", new[] { "--out", png }.Concat(args));
         using (var file = File.OpenRead(png)) Frame = ImageResult.FromStream(file, ColorComponents.RedGreenBlue);
         File.Delete(png);
     }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Backend.Tests.Sync;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,19 +27,12 @@ public sealed class GameSessions : IDisposable
         Bob = Run("--login", "bob:hunter2", "--event", "Club Night", "--ownership", "no");
     }
 
-    private JObject Run(params string[] args)
+    private JObject Run(params string[] args) => Processes.RunUnderXvfb("UIExtraExample.dll", new[] { "--work", Work }.Concat(args), new Dictionary<string, string>
     {
-        var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { "-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "UIExtraExample.dll"), "--work", Work }.Concat(args)) start.ArgumentList.Add(arg);
-        start.Environment["RACEHUB_URL"] = Website.Url;
-        start.Environment["XDG_OPEN_LOG"] = Path.Combine(Work, "opened.log");
-        start.Environment["PATH"] = Path.Combine(AppContext.BaseDirectory, "xdg-open") + ":" + Environment.GetEnvironmentVariable("PATH");
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(180_000) || process.ExitCode != 0) throw new InvalidOperationException("the sync game failed:\n" + output + error.Result);
-        return JObject.Parse(output.Trim().Split('\n').Last());
-    }
+        ["RACEHUB_URL"] = Website.Url,
+        ["XDG_OPEN_LOG"] = Path.Combine(Work, "opened.log"),
+        ["PATH"] = Path.Combine(AppContext.BaseDirectory, "xdg-open") + ":" + Environment.GetEnvironmentVariable("PATH"),
+    });
 
     public void Dispose()
     {

@@ -137,6 +137,7 @@ namespace RaceLib
             race.Valid = false;
             if (race == CurrentRace) CurrentRace = null;
             eventManager.Save(race);
+            foreach (var pilot in race.Pilots.Where(p => p != null)) eventManager.LapRecordManager.UpdatePilot(pilot);
             OnRaceRemoved?.Invoke(race);
         }
 
@@ -148,6 +149,7 @@ namespace RaceLib
             race.Start = default;
             race.End = default;
             eventManager.Save(race);
+            foreach (var pilot in race.Pilots.Where(p => p != null)) eventManager.LapRecordManager.UpdatePilot(pilot);
             eventManager.ResultManager.Changed(race);
         }
 
