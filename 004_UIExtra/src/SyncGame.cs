@@ -233,42 +233,42 @@ namespace UIExtra
 				loadingLayer.BlockOnLoading = false;
 				try
 				{
-				int NoPilotsReg;
-				using (var database = DatabaseFactory.Open())
-				{
-					// The total of registered pilots across all local events is sent with the
-					// release query.
-					NoPilotsReg = database.GetSimpleEvents().Select(e => e.PilotsRegistered).Sum();
-					
-				}
-				var releases = FPVWebsiteSync.GetReleases(NoPilotsReg).ToArray();
-				if (releases.Any() == false)
-				{
-					return;
-				}
-				var version = Assembly.GetEntryAssembly()?.GetName()?.Version;
-				foreach (var v in releases)
-				{
-					// Picks the highest MinorRevision of each release; it is offered only if a
-					// Windows installer matches this platform's extension and it is newer than the
-					// running version.
-					var release = v.FileVersions.OrderByDescending(r=>r.MinorRevision).FirstOrDefault();
-					if (release == null)
-						continue;
-					if (v.Installers.Windows.Any(r => r.EndsWith(exension)) && release > version)
+					int NoPilotsReg;
+					using (var database = DatabaseFactory.Open())
 					{
-						Popuper.PopupConfirmation("FPVTrackside is out of date. New Version is " + release.ToString() + ". \nDownload Now?", DownloadsPage);
-						break;
+						// The total of registered pilots across all local events is sent with the
+						// release query.
+						NoPilotsReg = database.GetSimpleEvents().Select(e => e.PilotsRegistered).Sum();
+					
 					}
-				}
-				var noRevision = new Version(version?.Major ?? 0, version?.Minor ?? 0, version?.Build ?? 0);
-				// A release with the same major version marked Disabled tells the user this build
-				// is blocked.
-				var r1 = releases.FirstOrDefault(r => r.Version.Major == noRevision.Major);
-				if(r1 != null && r1.Disabled)
-				{
-					Popuper.PopupMessage("This release of FPVTrackside has been disabled. Please visit the FPVTrackside website for more information", DownloadsPage);
-				}
+					var releases = FPVWebsiteSync.GetReleases(NoPilotsReg).ToArray();
+					if (releases.Any() == false)
+					{
+						return;
+					}
+					var version = Assembly.GetEntryAssembly()?.GetName()?.Version;
+					foreach (var v in releases)
+					{
+						// Picks the highest MinorRevision of each release; it is offered only if a
+						// Windows installer matches this platform's extension and it is newer than the
+						// running version.
+						var release = v.FileVersions.OrderByDescending(r=>r.MinorRevision).FirstOrDefault();
+						if (release == null)
+							continue;
+						if (v.Installers.Windows.Any(r => r.EndsWith(exension)) && release > version)
+						{
+							Popuper.PopupConfirmation("FPVTrackside is out of date. New Version is " + release.ToString() + ". \nDownload Now?", DownloadsPage);
+							break;
+						}
+					}
+					var noRevision = new Version(version?.Major ?? 0, version?.Minor ?? 0, version?.Build ?? 0);
+					// A release with the same major version marked Disabled tells the user this build
+					// is blocked.
+					var r1 = releases.FirstOrDefault(r => r.Version.Major == noRevision.Major);
+					if(r1 != null && r1.Disabled)
+					{
+						Popuper.PopupMessage("This release of FPVTrackside has been disabled. Please visit the FPVTrackside website for more information", DownloadsPage);
+					}
 				}
 				finally
 				{

@@ -36,5 +36,9 @@ public abstract class ApiTest : IDisposable
         Ok("POST", "race-control/stop");
     }
 
+    /// <summary>Flies a stage race's linked race with its pilots crossing the line in the given order (none: no crossings).</summary>
+    protected void FlyStageRace(JToken stageRace, params string[] order) =>
+        Fly((string)stageRace["fpvRaceId"], order.Select((pilot, i) => (pilot, times: new[] { 1000 + 100 * i, 8000 + 100 * i })).ToDictionary(x => x.pilot, x => x.times));
+
     public void Dispose() => Server.Dispose();
 }

@@ -16,9 +16,6 @@ public class StageSlipTests : ApiTest
         return (int)Ok("POST", "stages", new { name = "Finals", pilots = StageTests.Eight, setup = new { eliminationType = "double", pilotsPerRace = 4, pilotsToAdvance = 2 } }, HttpStatusCode.Created)["id"];
     }
 
-    private void FlyStageRace(JToken race, params string[] order) =>
-        Fly((string)race["fpvRaceId"], order.Select((p, i) => (p, new[] { 1000 + 100 * i })).ToDictionary(x => x.p, x => x.Item2));
-
     /// <summary>ST1: a sync reports the races whose results it applied.</summary>
     [Fact]
     public void SyncReportsTheResultsItApplied()

@@ -10,13 +10,6 @@ public class StageTests : ApiTest
 
     internal static JToken RaceOf(JToken stage, string id) => stage["races"].Single(r => (string)r["id"] == id);
 
-    /// <summary>Flies the stage race's linked race with its pilots finishing in the given order.</summary>
-    internal void FlyStageRace(JToken stageRace, params string[] order)
-    {
-        var crossings = order.Select((pilot, i) => (pilot, times: new[] { 1000 + 100 * i, 8000 + 100 * i })).ToDictionary(x => x.pilot, x => x.times);
-        Fly((string)stageRace["fpvRaceId"], crossings);
-    }
-
     internal int CreateElimination(string format = "elimination") =>
         (int)Ok("POST", "stages", new
         {
