@@ -1018,6 +1018,15 @@ public class Bracket
         race.Losers = null;
         race.IsComplete = false;
         race.FullPlacement = false;
+        if (race.Id == "GF-1")
+        {
+            // GF-2 is needed again until GF-1 has a new winner.
+            Race? gf2 = FindRace("GF-2");
+            if (gf2 != null)
+            {
+                gf2.IsVoid = false;
+            }
+        }
         if (race.Bracket == "chase-the-ace")
         {
             RecomputeChaseTheAceProgress();
@@ -1236,13 +1245,17 @@ public class Bracket
                     }
                     List<string>? losersFinalists = GetLosersFinalists();
                     // GF-2 is played only when the losers-side finalist wins GF-1; otherwise the
-                    // GF-1 winner is already champion.
-                    if (StringInSlice(gf1Winner, losersFinalists))
+                    // GF-1 winner is already champion and GF-2 is void.
+                    Race? gf2Race = FindRace("GF-2");
+                    if (gf2Race != null)
                     {
-                        Race? gf2Race = FindRace("GF-2");
-                        if (gf2Race != null)
+                        if (StringInSlice(gf1Winner, losersFinalists))
                         {
                             gf2Race.Pilots = Go.Copy(completed.Pilots);
+                        }
+                        else
+                        {
+                            gf2Race.IsVoid = true;
                         }
                     }
                 }

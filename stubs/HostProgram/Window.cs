@@ -35,6 +35,7 @@ namespace HostProgram
             this.obs = obs;
             this.settings = settings;
             VisibleChannels = eventManager.Channels.Length;
+            RaceManager.OnRaceStart += RaceStarted;
             RaceManager.OnRaceEnd += RaceEnded;
         }
 
@@ -127,6 +128,8 @@ namespace HostProgram
             else { nextRaceStart = DateTime.Now + pausedLeft; pausedLeft = null; }
         }
 
+        private void RaceStarted(Race race) => obs.Trigger("RaceStart");
+
         private void RaceEnded(Race race)
         {
             var wait = TimeSpan.FromSeconds(settings.General.TimeBetweenRacesSeconds);
@@ -148,15 +151,10 @@ namespace HostProgram
             }
         }
 
-        private void Start()
-        {
-            if (RaceManager.StartRace()) obs.Trigger("RaceStart");
-        }
-
         public void StartRaceWithVideoCheck()
         {
             if (settings.General.AutoRaceStartVideoCheck) VideoCheck();
-            Start();
+            RaceManager.StartRace();
         }
 
         public void StopRace() => RaceManager.EndRace();
@@ -252,6 +250,10 @@ namespace HostProgram
         public void BackToEventSelector() => host.BackToEventSelector();
         public void Restart() => host.OpenEvent(eventManager.EventId);
 
-        public void Dispose() => RaceManager.OnRaceEnd -= RaceEnded;
+        public void Dispose()
+        {
+            RaceManager.OnRaceStart -= RaceStarted;
+            RaceManager.OnRaceEnd -= RaceEnded;
+        }
     }
 }

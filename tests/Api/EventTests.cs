@@ -15,7 +15,9 @@ public class EventTests : ApiTest
 
         Assert.Equal(HttpStatusCode.BadRequest, Server.SendText("PATCH", "event", "not json").Status);
         Assert.Equal(HttpStatusCode.BadRequest, Send("PATCH", "event", new { laps = 5000 }).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, Send("PATCH", "event", new { eventType = "None" }).Status);
+        var (status, refused) = Send("PATCH", "event", new { eventType = "None" });
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.DoesNotContain("None", ((string)refused["error"]).Split(';')[1]);
     }
 
     [Fact]
@@ -61,7 +63,8 @@ public class EventTests : ApiTest
     {
         string first = (string)Ok("POST", "rounds", new { eventType = "Practice" }, HttpStatusCode.Created)["id"];
         var second = Ok("POST", "rounds", new { name = "Heats", externalId = 9001 }, HttpStatusCode.Created);
-        Assert.Equal(2, (int)second["number"]);
+        // Numbered per race type: Race round 1 after Practice round 1.
+        Assert.Equal(1, (int)second["number"]);
         Assert.Equal("Semi Finals", (string)Ok("PATCH", $"rounds/{first}", new { name = "Semi Finals" })["name"]);
         Assert.Equal(new[] { "Semi Finals", "Heats" }, Ok("GET", "rounds").Select(r => (string)r["name"]));
         Assert.Equal("Heats", (string)Ok("GET", "rounds/ext:9001")["name"]);

@@ -42,6 +42,13 @@ public class RaceTests : ApiTest
         race = Ok("DELETE", $"races/{id}/pilots/Ben");
         Assert.Equal(new[] { "Cat", "Dee" }, race["pilots"].Select(p => (string)p["name"]).OrderBy(n => n));
         Assert.Equal(HttpStatusCode.NotFound, Send("DELETE", $"races/{id}/pilots/Ben").Status);
+
+        // The selected race is seated as the others are: on any channel free in the race.
+        string current = (string)Ok("POST", "races", new { pilots = new[] { new { pilot = "Ann" } }, makeCurrent = true }, HttpStatusCode.Created)["id"];
+        race = Ok("PUT", $"races/{current}/pilots", new[] { new { pilot = "Ann", channel = "F2" }, new { pilot = "Ben", channel = "R1" } });
+        Assert.Equal(new[] { ("Ann", "F2"), ("Ben", "R1") }, race["pilots"].Select(p => ((string)p["name"], (string)p["channel"]["label"])));
+        race = Ok("POST", $"races/{current}/pilots", new { pilot = "Ben", channel = "F3" });
+        Assert.Equal(new[] { ("Ann", "F2"), ("Ben", "F3") }, race["pilots"].Select(p => ((string)p["name"], (string)p["channel"]["label"])));
     }
 
     [Fact]
@@ -98,6 +105,13 @@ public class RaceTests : ApiTest
         // A crossing within 250 ms of a valid one is a retry and adds nothing.
         Assert.Empty(Ok("POST", $"races/{id}/laps", new { pilot = "Ann", raceTimeMs = 16100 }, HttpStatusCode.Created)["created"]);
         Assert.Equal(HttpStatusCode.BadRequest, Send("POST", $"races/{id}/laps", new { pilot = "Ann" }).Status);
+
+        // Under the event's minimum lap time a crossing ends no lap; the next lap runs from the last counted crossing.
+        Ok("PATCH", "event", new { minLapTimeSeconds = 4 });
+        Assert.Single(Ok("POST", $"races/{id}/laps", new { pilot = "Ann", raceTimeMs = 19000 }, HttpStatusCode.Created)["created"]);
+        Assert.Equal(3, Ok("GET", $"races/{id}/laps?pilot=Ann").Count());
+        Ok("POST", $"races/{id}/laps", new { pilot = "Ann", raceTimeMs = 21000 }, HttpStatusCode.Created);
+        Assert.Equal(5.0, (double)Ok("GET", $"races/{id}/laps?pilot=Ann").Last()["lengthSeconds"]);
     }
 
     [Fact]

@@ -21,14 +21,17 @@ public class RestSlipTests : ApiTest
         Assert.Equal(("Ann", null, 0), ((string)ann["name"], (string)ann["aircraft"], (int)ann["externalId"]));
     }
 
-    /// <summary>R2: a race refused for its target laps leaves no race or round behind.</summary>
+    /// <summary>R2: a race refused for its target laps, or for a taken externalId, leaves no race or round behind.</summary>
     [Fact]
-    public void RaceRefusedForItsTargetLapsLeavesNothing()
+    public void RefusedRaceLeavesNothing()
     {
         AddPilots("Ann");
         Assert.Equal(HttpStatusCode.BadRequest, Send("POST", "races", new { pilots = new[] { new { pilot = "Ann" } }, targetLaps = 5000 }).Status);
         Assert.Empty(Ok("GET", "races"));
         Assert.Empty(Ok("GET", "rounds"));
+        Ok("POST", "races", new { pilots = new[] { new { pilot = "Ann" } }, externalId = 5 }, HttpStatusCode.Created);
+        Assert.Equal(HttpStatusCode.Conflict, Send("POST", "races", new { pilots = new[] { new { pilot = "Ann" } }, externalId = 5 }).Status);
+        Assert.Single(Ok("GET", "rounds"));
     }
 
     /// <summary>R3: deleted races are not listed.</summary>
@@ -58,6 +61,9 @@ public class RestSlipTests : ApiTest
     public void RefusedMeetingPlanSavesNothing()
     {
         Ok("PUT", "event/channels", new { channels = new[] { "R1", "R7", "F8" } });
+        // Zed is in the pilot database, not in the event.
+        string zed = (string)Ok("POST", "pilots", new { name = "Zed" }, HttpStatusCode.Created)["id"];
+        Ok("DELETE", $"pilots/{zed}");
         object Plan(params object[] seats) => new
         {
             pilots = new[] { new { externalId = 101, name = "Rotorhawk" }, new { externalId = 102, name = "zipline" } },
@@ -67,6 +73,7 @@ public class RestSlipTests : ApiTest
         {
             (Plan(new { pilot = "ext:101" }, new { pilot = Guid.NewGuid().ToString() }), HttpStatusCode.NotFound),
             (Plan(new { pilot = "ext:101" }, new { pilot = "rotorhawk" }), HttpStatusCode.BadRequest),
+            (Plan(new { pilot = "Zed" }, new { pilot = zed }), HttpStatusCode.BadRequest),
             (Plan(new { pilot = "ext:101", channel = "R7" }, new { pilot = "ext:102", channel = "F8" }), HttpStatusCode.BadRequest),
             (Plan(new { pilot = "ext:101" }, new { pilot = "ext:102" }, new { pilot = "Cat" }, new { pilot = "Dee" }), HttpStatusCode.BadRequest),
         };

@@ -65,6 +65,14 @@ public class StageTests : ApiTest
     }
 
     [Fact]
+    public void MainsRostersKeepTheirLetters()
+    {
+        AddPilots(Eight);
+        var stage = Ok("POST", "stages", new { name = "Mains", format = "mains", pilots = Eight, setup = new { mains = new[] { "A", "B" }, mainsRosters = new { A = Eight[..4], B = Eight[4..] } } }, HttpStatusCode.Created);
+        Assert.Equal(new[] { "A", "B" }, ((JObject)stage["setup"]["mainsRosters"]).Properties().Select(p => p.Name));
+    }
+
+    [Fact]
     public void ResultsAreEnteredResetLockedAndTheStageChangedAndDeleted()
     {
         AddPilots(Eight);

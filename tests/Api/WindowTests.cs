@@ -140,6 +140,11 @@ public class WindowTests : ApiTest
         Assert.Equal(HttpStatusCode.NotFound, Send("POST", "sound/play", new { sound = "boing" }).Status);
         Assert.Equal(HttpStatusCode.BadRequest, Send("POST", "sound/play", new { sound = "say" }).Status);
         Assert.Equal(HttpStatusCode.Conflict, Send("POST", "sound/play", new { sound = "untilRaceStart" }).Status);
+
+        AddPilots("Ann");
+        Fly(AddRace("Ann"), new Dictionary<string, int[]> { ["Ann"] = new[] { 2000 } });
+        Ok("POST", "sound/play", new { sound = "timeRemaining" });
+        Assert.Contains("say: 0 seconds remaining in Race 1-1", Log("Sound"));
     }
 
     [Fact]
@@ -148,7 +153,8 @@ public class WindowTests : ApiTest
         Assert.False((bool)Ok("GET", "obs")["enabled"]);
         Assert.Equal(HttpStatusCode.Conflict, Send("PUT", "obs/scene", new { scene = "Race" }).Status);
         var rule = new { trigger = "PointsTab", action = "scene", scene = "Leaderboard" };
-        var config = Ok("PUT", "obs/config", new { enabled = true, host = "localhost", port = 4455, password = "hunter22", rules = new[] { rule } });
+        var rules = new[] { rule, new { trigger = "RaceStart", action = "scene", scene = "Start Line" } };
+        var config = Ok("PUT", "obs/config", new { enabled = true, host = "localhost", port = 4455, password = "hunter22", rules });
         Assert.Equal("********", (string)config["password"]);
         Assert.Equal(HttpStatusCode.BadRequest, Send("PUT", "obs/config", new { enabled = true, host = "localhost", port = 4455, rules = new[] { new { trigger = "PointsTab", action = "explode" } } }).Status);
         Assert.Contains("hunter22", File.ReadAllText(Path.Combine(Server.DataDirectory, "ObsConfig.json")));
@@ -156,10 +162,15 @@ public class WindowTests : ApiTest
 
         Ok("POST", "obs/trigger", new { trigger = "pointstab" });
         Assert.Contains("scene Leaderboard", Log("OBS"));
+        // A race started through the API runs the RaceStart rules.
+        AddPilots("Ann");
+        Ok("POST", "races", new { pilots = new[] { new { pilot = "Ann" } }, makeCurrent = true }, HttpStatusCode.Created);
+        Ok("POST", "race-control/start");
+        Assert.Contains("scene Start Line", Log("OBS"));
         Ok("PUT", "obs/scene", new { scene = "Race Cam" });
         Ok("POST", "obs/hotkey", new { name = "OBSBasic.StartRecording" });
         Ok("POST", "obs/filter", new { source = "Camera", filter = "Blur", enabled = true });
-        Assert.Equal(new[] { "Leaderboard", "Race Cam" }, Ok("GET", "obs/scenes")["items"].Select(i => (string)i));
+        Assert.Equal(new[] { "Leaderboard", "Race Cam", "Start Line" }, Ok("GET", "obs/scenes")["items"].Select(i => (string)i));
         Assert.Equal(new[] { "OBSBasic.StartRecording" }, Ok("GET", "obs/hotkeys")["items"].Select(i => (string)i));
         Assert.Equal(new[] { "Blur" }, Ok("GET", "obs/filters")["items"].Select(i => (string)i));
         Assert.Equal(HttpStatusCode.NotFound, Send("GET", "obs/windows").Status);

@@ -29,6 +29,7 @@ public class RaceFormatTests
             format = RaceFormats.FromState(kind, cfg, format.StateJson());
         }
         Assert.True(format.IsComplete());
+        Assert.All(format.Races(), r => Assert.True(r.IsComplete || r.IsVoid, r.Id + " is left waiting"));
         return format;
     }
 
@@ -45,6 +46,19 @@ public class RaceFormatTests
     [InlineData("double", FinalsFormat.ChaseTheAce)]
     public void EliminationPlaysToItsChampion(string type, string finals) =>
         AssertEnd(Play("elimination", Config(c => { c.EliminationType = type; c.FinalsFormat = finals; })), "p1");
+
+    /// <summary>GF-2 is void once the winners-side finalist wins GF-1, and needed again when GF-1 is reset or goes the other way.</summary>
+    [Fact]
+    public void GrandFinalResetIsPlayedOnlyAfterALosersSideWin()
+    {
+        var format = Play("elimination", Config(c => { c.EliminationType = "double"; c.FinalsFormat = FinalsFormat.GrandFinal; }));
+        RaceView Gf(string id) => format.Races().Single(r => r.Id == id);
+        format.ResetRace("GF-1");
+        Assert.False(Gf("GF-2").IsVoid);
+        format.ApplyPlacement("GF-1", Gf("GF-1").Pilots.OrderByDescending(Pilots.IndexOf).ToList());
+        Assert.False(Gf("GF-2").IsVoid);
+        Assert.Equal(2, Gf("GF-2").Pilots.Count);
+    }
 
     [Fact]
     public void QualifierRanksTheFieldWithoutAChampion() => AssertEnd(Play("qualifier", Config()), "");

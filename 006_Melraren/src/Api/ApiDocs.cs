@@ -249,9 +249,8 @@ namespace Melraren.Api
                 JArray required = new JArray();
                 foreach (PropertyInfo p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance).OrderBy(Declared))
                 {
-                    // Lower-cases only the first letter to match
-                    // CamelCasePropertyNamesContractResolver in ApiJson, as in "PbLaps" becoming
-                    // "pbLaps".
+                    // Lower-cases only the first letter to match the camelCase naming in ApiJson,
+                    // as in "PbLaps" becoming "pbLaps".
                     string jsonName = char.ToLowerInvariant(p.Name[0]) + p.Name.Substring(1);
                     JObject prop = PropertySchema(p.PropertyType, schemas);
                     DocAttribute doc = p.GetCustomAttribute<DocAttribute>();

@@ -15,11 +15,12 @@ namespace Melraren.Api
     public static class ApiJson
     {
         /// <summary>
-        /// The key casing here must match the casing that SchemaFor documents.
+        /// The key casing here must match the casing that SchemaFor documents. Dictionary keys
+        /// (race ids, bracket letters) are sent as they are.
         /// </summary>
         public static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
         {
-            ContractResolver = new CamelCasePropertyNamesContractResolver(),
+            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy(false, true) },
             NullValueHandling = NullValueHandling.Include,
             DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffzzz",
             Converters = new List<JsonConverter> { new StringEnumConverter() },

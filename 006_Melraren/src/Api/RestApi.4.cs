@@ -357,7 +357,8 @@ namespace Melraren.Api
 			{
 				throw ApiException.BadRequest("targetLaps must be 0-1000");
 			}
-			Round round;
+			Round round = null;
+			EventTypes newRoundType = default;
 			if (body.RoundId != null)
 			{
 				round = Rounds().FirstOrDefault(x => x.ID == body.RoundId.Value);
@@ -368,9 +369,9 @@ namespace Melraren.Api
 			}
 			else
 			{
-				// Without a roundId a new empty round is created before the later checks, so a
-				// request that fails below still leaves that round behind.
-				round = eventManager.RoundManager.CreateEmptyRound(ParseEventType(body.EventType, eventManager.Event.EventType), null, null);
+				// Without a roundId a new empty round is created once the later checks have passed,
+				// so a request that fails below leaves no round behind.
+				newRoundType = ParseEventType(body.EventType, eventManager.Event.EventType);
 			}
 			if (body.MakeCurrent && RaceManager.CurrentRace != null && (RaceManager.CurrentRace.Running || RaceManager.PreRaceStartDelay))
 			{
@@ -382,8 +383,9 @@ namespace Melraren.Api
 				throw ApiException.Conflict("a race with externalId " + body.ExternalId + " already exists");
 			}
 			// The line-up is built and checked before the race is added, so a bad pilot or channel
-			// adds no race, though a new round may already exist.
+			// adds no race or round.
 			List<Tuple<Pilot, Channel>> lineup = Lineup(body.Pilots);
+			round ??= eventManager.RoundManager.CreateEmptyRound(newRoundType, null, null);
 			Race race = RaceManager.AddRaceToRound(round);
 			if (lineup.Any())
 			{

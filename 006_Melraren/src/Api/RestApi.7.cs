@@ -252,7 +252,7 @@ namespace Melraren.Api
             }
             var existing = isExt ? pilots.FirstOrDefault(p => p.ExternalID == ext)
                 : isId ? eventManager.GetPilot(id) ?? AllPilots().FirstOrDefault(p => p.ID == id) ?? throw ApiException.NotFound("pilot '" + reference + "'")
-                : pilots.FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase));
+                : pilots.Concat(AllPilots()).FirstOrDefault(p => string.Equals(p.Name, s, StringComparison.OrdinalIgnoreCase));
             if (existing == null)
             {
                 channel = null;

@@ -5,7 +5,7 @@ using Timing;
 
 namespace RaceLib
 {
-    public enum EventTypes { None, Practice, TimeTrial, Race, Elimination, Freestyle }
+    public enum EventTypes { None = -1, Practice, TimeTrial, Race, Elimination, Freestyle }
 
     public enum Brackets
     {

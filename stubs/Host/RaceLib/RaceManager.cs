@@ -12,6 +12,7 @@ namespace RaceLib
         private readonly EventManager eventManager;
         private readonly DB.DatabaseFactory.EventData data;
 
+        public event Action<Race> OnRaceStart;
         public event Action<Race> OnRaceEnd;
         public event Action<Race> OnRaceCreated;
         public event Action<Race> OnRaceChanged;
@@ -44,7 +45,8 @@ namespace RaceLib
         {
             get
             {
-                var left = eventManager.Event.RaceLength - ElapsedTime;
+                // Once the selected race has ended, nothing of it remains.
+                var left = CurrentRace?.Ended == true ? TimeSpan.Zero : eventManager.Event.RaceLength - ElapsedTime;
                 return left > TimeSpan.Zero ? left : TimeSpan.Zero;
             }
         }
@@ -84,6 +86,7 @@ namespace RaceLib
             if (!CanRunRace) return false;
             CurrentRace.Start = DateTime.Now + StartDelay;
             eventManager.Save(CurrentRace);
+            OnRaceStart?.Invoke(CurrentRace);
             return true;
         }
 
@@ -181,10 +184,9 @@ namespace RaceLib
 
         public bool AddPilot(Channel channel, Pilot pilot) => CurrentRace != null && SetPilot(CurrentRace, channel, pilot, true);
 
-        /// <summary>Seats the pilot on the channel, which must be one of the event's and free in the race.</summary>
+        /// <summary>Seats the pilot on the channel, which must be free in the race.</summary>
         public bool SetPilot(Race race, Channel channel, Pilot pilot, bool save)
         {
-            if (!eventManager.Channels.Contains(channel)) return false;
             lock (race.PilotChannels)
             {
                 var other = race.PilotChannels.FirstOrDefault(pc => pc.Channel == channel);
@@ -266,9 +268,10 @@ namespace RaceLib
 
         /// <summary>
         /// Rebuilds the pilot's laps from their valid lap-line crossings: the first ends lap 0 (the
-        /// holeshot, from the race start), each later one the next lap.
+        /// holeshot, from the race start), each later one the next lap. A crossing closer than the
+        /// event's minimum lap time to the last one that ended a lap ends none.
         /// </summary>
-        private static void MakeLaps(Race race, Pilot pilot)
+        private void MakeLaps(Race race, Pilot pilot)
         {
             var crossings = DetectionsOf(race, pilot).Where(d => d.Valid && d.IsLapEnd).OrderBy(d => d.Time).ToArray();
             lock (race.Laps)
@@ -276,14 +279,15 @@ namespace RaceLib
                 var old = race.Laps.Where(l => l.Pilot == pilot).ToList();
                 race.Laps.RemoveAll(l => l.Pilot == pilot);
                 DateTime start = race.Start != default ? race.Start : crossings.FirstOrDefault()?.Time ?? default;
-                for (int i = 0; i < crossings.Length; i++)
+                int number = 0;
+                foreach (var d in crossings)
                 {
-                    var d = crossings[i];
-                    d.LapNumber = i;
+                    if (number > 0 && d.Time - start < eventManager.Event.MinLapTime) continue;
+                    d.LapNumber = number;
                     race.Laps.Add(new Lap
                     {
                         ID = old.FirstOrDefault(l => l.Detection == d)?.ID ?? Guid.NewGuid(),
-                        Detection = d, Pilot = pilot, Number = i, Start = start, End = d.Time,
+                        Detection = d, Pilot = pilot, Number = number++, Start = start, End = d.Time,
                     });
                     start = d.Time;
                 }

@@ -15,13 +15,13 @@ namespace RaceLib
 
         private List<Round> Rounds => eventManager.Event.Rounds;
 
-        /// <summary>A new empty round after the last one.</summary>
+        /// <summary>A new empty round after the last one, numbered after the last of its event type.</summary>
         public Round CreateEmptyRound(EventTypes type, object unused1, object unused2)
         {
             Round round;
             lock (Rounds)
             {
-                int number = Rounds.Select(r => r.RoundNumber).DefaultIfEmpty(0).Max() + 1;
+                int number = Rounds.Where(r => r.EventType == type).Select(r => r.RoundNumber).DefaultIfEmpty(0).Max() + 1;
                 round = new Round { EventType = type, RoundNumber = number, Order = Rounds.Select(r => r.Order).DefaultIfEmpty(0).Max() + 1 };
                 Rounds.Add(round);
             }
