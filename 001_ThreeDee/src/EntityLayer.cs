@@ -83,10 +83,11 @@ public class EntityLayer : Layer
 		lock (entities)
 			foreach (var e in Entities)
 			{
-				// Only entities wholly outside the frustum are skipped; intersecting ones are
-				// drawn. The model-space box is moved into the world first.
+				// Only entities wholly outside the frustum are skipped; intersecting ones, and those
+				// without a box of their own (an empty one), are drawn. The model-space box is moved
+				// into the world first.
 				var box = ModelHelper.CreateBoundingBox(e.BoundingBox.GetCorners().Select(c => Vector3.Transform(c, e.Transform * World)));
-				if (Camera.BoundingFrustum.Contains(box) != ContainmentType.Disjoint)
+				if (e.BoundingBox.Min == e.BoundingBox.Max || Camera.BoundingFrustum.Contains(box) != ContainmentType.Disjoint)
 				{
 					e.Draw(Renderer, Camera, World);
 				}

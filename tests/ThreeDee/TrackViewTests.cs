@@ -15,7 +15,9 @@ public sealed class DefaultView
     {
         var first = new TrackViewRun();
         Gate = first.Point("gate");
-        Run = new TrackViewRun("--pick", Gate.X + "," + Gate.Y, "--pick", "5,5");
+        // The third pick is on the far half of the dive body's top, above where a box of the legs alone would end.
+        var dive = first.Point("diveTop");
+        Run = new TrackViewRun("--pick", Gate.X + "," + Gate.Y, "--pick", "5,5", "--pick", dive.X + "," + (dive.Y - 4));
     }
 }
 
@@ -39,7 +41,7 @@ public class TrackViewTests : IClassFixture<DefaultView>
     [Fact]
     public void PickingFindsTheGateAndNothingInTheSky()
     {
-        Assert.Equal(new[] { "Gate 2", null }, view.Run.Report["picks"].Select(p => (string)p));
+        Assert.Equal(new[] { "Gate 2", null, "Dive" }, view.Run.Report["picks"].Select(p => (string)p));
     }
 
     [Fact]
@@ -67,6 +69,15 @@ public class TrackViewTests : IClassFixture<DefaultView>
     {
         var close = new TrackViewRun("--camera", "8,3,2", "--target", "8,1,-6");
         Assert.True(Orange(close.Pixel(close.Point("gate"))), "the gate is drawn");
+
+        // Entities without a box of their own are drawn too: the flight path's lime arrows above the
+        // gate, the editor's lime rotation handle at its foot (the small view below is left out).
+        var side = new TrackViewRun("--camera", "14,4,-2", "--target", "8,0,-8");
+        int gateY = side.Point("gate").Y, viewTop = (int)(float)side.Report["view"]["bounds"][1];
+        var lime = Enumerable.Range(0, viewTop).SelectMany(y => Enumerable.Range(0, side.Frame.Width).Select(x => (x, y)))
+            .Where(p => side.Pixel(p) is var c && c.G > c.R + 60 && c.G > c.B + 60).ToList();
+        Assert.Contains(lime, p => p.y < gateY - 50);
+        Assert.Contains(lime, p => p.y > gateY);
     }
 
     /// <summary>Slip 4: facing a direction turns forward onto it.</summary>
@@ -84,6 +95,21 @@ public class TrackViewTests : IClassFixture<DefaultView>
     {
         public PathProbe(TrackFlightPath path) : base(null, null, path) { }
         public IEnumerable<Arrow> Arrows => children.OfType<Arrow>();
+    }
+
+    /// <summary>The closing finish ends the last sector where the path comes back to it: the sectors add up to the path, no arrows stacked.</summary>
+    [Fact]
+    public void SectorsOfAClosedTrackAddUpToThePath()
+    {
+        var (gate, dive) = (RaceLib.TrackElement.ElementTypes.Gate, RaceLib.TrackElement.ElementTypes.Dive);
+        var path = new TrackFlightPath();
+        path.SetTrackElements(new[] { (gate, 0, 0), (gate, 8, -6), (dive, 0, -12), (gate, -8, -6), (gate, 0, 0) }
+            .Select(e => new RaceLib.TrackElement { ElementType = e.Item1, Position = new Vector3(e.Item2, 0, e.Item3) }));
+        var probe = new PathProbe(path);
+        probe.AddPath();
+        Assert.Equal(3, probe.Sectors.Length);
+        Assert.Equal(probe.Length, probe.Sectors.Sum(s => s.Length), 3);
+        Assert.Equal(probe.Arrows.Count(), probe.Arrows.Select(a => a.Position).Distinct().Count());
     }
 
     /// <summary>Slip 12: arrows point the way the path goes, also straight along +Z.</summary>

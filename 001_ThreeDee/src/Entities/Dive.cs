@@ -40,9 +40,8 @@ namespace ThreeDee.Entities {
             Legs[2].Position = new Vector3(1, 0, -1);
             Legs[3].Position = new Vector3(-1, 0, -1);
 
-            // The bounds join each child's own box. Child positions are not applied, so moving a
-            // part does not move these bounds.
-            var positions = children.SelectMany(c => new Vector3[] { c.BoundingBox.Min, c.BoundingBox.Max }).ToArray();
+            // The bounds join each child's box where the child sits.
+            var positions = children.SelectMany(c => c.BoundingBox.GetCorners().Select(p => Vector3.Transform(p, c.Transform))).ToArray();
             BoundingBox = BoundingBox.CreateFromPoints(positions);
         }
     }

@@ -41,7 +41,7 @@ namespace RaceLib
             spline = new Spline3D(list.Select(e => e.PathPoint));
             var starts = new List<float> { 0 };
             for (int i = 1; i < list.Count; i++)
-                if (list[i].ElementType == TrackElement.ElementTypes.Gate) starts.Add(spline.Nearest(list[i].PathPoint));
+                if (list[i].ElementType == TrackElement.ElementTypes.Gate) starts.Add(spline.DistanceOf(i));
             starts.Add(Length);
             Sectors = starts.Zip(starts.Skip(1), (from, to) => to - from).Where(l => l > 0)
                 .Select((l, i) => new Sector { Length = l, Color = colors[i % colors.Length] }).ToArray();

@@ -71,6 +71,9 @@ namespace Tools
             return Vector3.Lerp(samples[i - 1], samples[i], span > 0 ? (distance - distances[i - 1]) / span : 0);
         }
 
+        /// <summary>The distance along the spline at which it passes the index-th of its points.</summary>
+        public float DistanceOf(int index) => distances[Math.Min(index * SamplesPerSegment, distances.Length - 1)];
+
         /// <summary>The distance along the spline of the point nearest to the position.</summary>
         public float Nearest(Vector3 position)
         {
