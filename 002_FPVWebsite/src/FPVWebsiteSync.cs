@@ -34,7 +34,8 @@ namespace FPVWebsite
 
 		public SyncType SyncType => SyncType.FPVTrackside;
 		/// <summary>
-		/// Races come down with their event, not round by round.
+		/// No races come down, with the event or round by round: the website's event holds none.
+		/// Races go up only in the results file that SyncUp sends.
 		/// </summary>
 		public bool CanSyncDownRoundRaces => false;
 		public string SessionID { get; private set; }
@@ -70,6 +71,7 @@ namespace FPVWebsite
 				SessionID = login.SessionID;
 				Club = login.Club;
 				ClubID = login.ClubID;
+				using (var db = DatabaseFactory.Open()) SaveClub(db);
 				error = null;
 				return true;
 			}
@@ -106,15 +108,10 @@ namespace FPVWebsite
 		/// </summary>
 		private void Convert(Event web)
 		{
-			RaceLib.Club club = null;
+			RaceLib.Club club;
 			using (var db = DatabaseFactory.Open())
 			{
-				if (ClubID != Guid.Empty)
-				{
-					club = db.GetObject<RaceLib.Club>(ClubID) ?? new RaceLib.Club { ID = ClubID };
-					club.Name = Club;
-					db.Upsert(club);
-				}
+				club = SaveClub(db);
 				foreach (var pc in web.PilotChannels ?? new PilotChannel[0])
 				{
 					var p = db.GetObject<RaceLib.Pilot>(pc.Pilot.ID) ?? new RaceLib.Pilot { ID = pc.Pilot.ID };
@@ -145,6 +142,18 @@ namespace FPVWebsite
 				}
 				db.Update(ev);
 			}
+		}
+
+		/// <summary>
+		/// The login's club into the local database under its website ID; null when the login has none.
+		/// </summary>
+		private RaceLib.Club SaveClub(IDatabase db)
+		{
+			if (ClubID == Guid.Empty) return null;
+			var club = db.GetObject<RaceLib.Club>(ClubID) ?? new RaceLib.Club { ID = ClubID };
+			club.Name = Club;
+			db.Upsert(club);
+			return club;
 		}
 
 		public void SyncUp(WorkSet workSet, WorkQueue workQueue, EventManager eventManager)

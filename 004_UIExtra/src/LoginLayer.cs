@@ -2,6 +2,7 @@ using System;
 using Composition.Layers;
 using Composition.Nodes;
 using ExternalData;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Tools;
 using UI;
@@ -9,12 +10,13 @@ using UI;
 namespace UIExtra
 {
 	/// <summary>
-	/// The login screen. At start-up it says whether there are saved logins; ShowLogin asks for a
+	/// The login screen. On its first update it says whether there are saved logins; ShowLogin asks for a
 	/// service's name and password and signs in with them on the loading queue.
 	/// </summary>
 	public class LoginLayer : CompositorLayer
 	{
 		private readonly WorkQueue workQueue;
+		private bool loginsChecked;
 
 		public event Action<bool> Complete;
 
@@ -25,7 +27,18 @@ namespace UIExtra
 			this.workQueue = workQueue;
 			Form = new LoginForm(this) { Visible = false };
 			Root.AddChild(Form);
-			workQueue.Enqueue("Checking logins", () => Complete?.Invoke(LoginManager.Instance?.HasAnyLogin() ?? false));
+		}
+
+		protected override void OnUpdate(GameTime gameTime)
+		{
+			// Logins are checked on the first update, once the layer is on the stack and the game
+			// has subscribed to Complete.
+			if (!loginsChecked)
+			{
+				loginsChecked = true;
+				workQueue.Enqueue("Checking logins", () => Complete?.Invoke(LoginManager.Instance?.HasAnyLogin() ?? false));
+			}
+			base.OnUpdate(gameTime);
 		}
 
 		public void ShowLogin(SyncType syncType)

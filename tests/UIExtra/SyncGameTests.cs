@@ -7,8 +7,8 @@ namespace Backend.Tests.UIExtra;
 /// <summary>
 /// Two sessions of the sync game example (under xvfb-run) against the stand-in website: Ann logs in,
 /// downloads and opens Club Night, syncs it, reports a bug and opens its page, with a crash log
-/// waiting to be sent; then Bob, of another club, opens the same event and is asked before its
-/// ownership moves, and says no.
+/// waiting to be sent; then Bob, of another club, opens a local copy of it that the website does
+/// not have yet, is asked before its ownership moves to his club, and says yes.
 /// </summary>
 public sealed class GameSessions : IDisposable
 {
@@ -16,6 +16,7 @@ public sealed class GameSessions : IDisposable
     public string Work { get; } = Path.Combine(Path.GetTempPath(), "syncgame-" + Guid.NewGuid().ToString("N"));
     public JObject Ann { get; }
     public JObject Bob { get; }
+    public static readonly Guid ClubPractice = Guid.NewGuid();
     public string UiLog => File.ReadAllText(Path.Combine(Work, "log", "UI.log"));
 
     public GameSessions()
@@ -24,7 +25,11 @@ public sealed class GameSessions : IDisposable
         File.WriteAllText(Path.Combine(Work, "log", "Crash.log"), "boom at the start line");
         Ann = Run("--login", "ann:secret", "--event", "Club Night", "--bug", "The start button sticks");
         foreach (var logins in Directory.GetFiles(Path.Combine(Work, "Profiles"), "Logins.json", SearchOption.AllDirectories)) File.Delete(logins);
-        Bob = Run("--login", "bob:hunter2", "--event", "Club Night", "--ownership", "no");
+        string events = Path.Combine(Work, "data", "events");
+        Directory.CreateDirectory(Path.Combine(events, ClubPractice.ToString()));
+        File.WriteAllText(Path.Combine(events, ClubPractice.ToString(), "Event.json"), File.ReadAllText(Path.Combine(events, WebsiteServer.ClubNight.ToString(), "Event.json"))
+            .Replace(WebsiteServer.ClubNight.ToString(), ClubPractice.ToString()).Replace("\"Club Night\"", "\"Club Practice\""));
+        Bob = Run("--login", "bob:hunter2", "--event", "Club Practice", "--ownership", "yes");
     }
 
     private JObject Run(params string[] args) => Processes.RunUnderXvfb("UIExtraExample.dll", new[] { "--work", Work }.Concat(args), new Dictionary<string, string>
@@ -67,8 +72,11 @@ public class SyncGameTests : IClassFixture<GameSessions>
         Assert.Contains(files, f => (string)f["Type"] == "RaceResults" && (Guid)f["EventID"] == WebsiteServer.ClubNight);
         Assert.Equal("Sync", (string)sessions.Ann["syncButton"]);
 
-        Assert.Contains("no: This event is currently synchronised with 'Wing Club'", sessions.UiLog);
+        Assert.Contains("yes: This event is currently synchronised with 'Wing Club' on racehub.example.\n Synchronising will attempt to move ownership of this event to 'Other Club'.", sessions.UiLog);
         Assert.Equal("Sync", (string)sessions.Bob["syncButton"]);
+        var saved = JObject.Parse(File.ReadAllText(Path.Combine(sessions.Work, "data", "events", GameSessions.ClubPractice.ToString(), "Event.json")));
+        Assert.Equal(WebsiteServer.OtherClub, (Guid)saved["Event"]["Club"]["ID"]);
+        Assert.Contains(JArray.Parse(File.ReadAllText(Website("records", "Event.json"))), e => (Guid)e["ID"] == GameSessions.ClubPractice && (Guid)e["ClubID"] == WebsiteServer.OtherClub);
     }
 
     [Fact]

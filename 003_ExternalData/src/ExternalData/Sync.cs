@@ -23,7 +23,7 @@ public interface ISync
     bool Login(string auth, out string error);
     /// <summary>The login's events on the service; never null.</summary>
     IEnumerable<RemoteEventInfo> GetRemoteEvents();
-    /// <summary>Queues the work that brings the event (its pilots and races) into the local database.</summary>
+    /// <summary>Queues the work that brings the event (its pilots and their channels, no races) into the local database.</summary>
     void SyncDownEvent(WorkSet workSet, WorkQueue workQueue, RemoteEventInfo remoteEventInfo);
     /// <summary>Queues the work that sends the event with its results to the service; none when there is nothing to send.</summary>
     void SyncUp(WorkSet workSet, WorkQueue workQueue, EventManager eventManager);
