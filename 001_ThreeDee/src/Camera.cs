@@ -37,6 +37,7 @@ public abstract class Camera
 	public Camera(GraphicsDevice graphicsDevice)
 	{
 		Position = Vector3.Zero;
+		Up = Vector3.Up;
 		GraphicsDevice = graphicsDevice;
 		View = Matrix.Identity;
 		Projection = Matrix.Identity;
@@ -62,7 +63,7 @@ public abstract class Camera
 
 	public void LookAt(Vector3 cameraPosition, Vector3 targetPosition)
 	{
-		// Reuses the stored Up, which is zero until the three-argument overload has run.
+		// Reuses the stored Up, which is Vector3.Up until the three-argument overload sets another.
 		LookAt(cameraPosition, targetPosition, Up);
 	}
 

@@ -133,7 +133,8 @@ public class ModelHelper
 				// I assume the vertexStride should be divisible by 4. So I devide it by 4 to get the float stride.
 				var vertexData = new float[totalDataLength / 4];
 
-				part.VertexBuffer.GetData(vertexData);
+				// The part's vertices start VertexOffset vertices into a buffer it may share.
+				part.VertexBuffer.GetData(part.VertexOffset * vertexStride, vertexData, 0, vertexData.Length);
 
 				// Steps one vertex at a time; stride 32 means 8 floats per step. The first three
 				// floats are read as position, so position must lead the vertex layout.
@@ -209,7 +210,7 @@ public class ModelHelper
 	{
 		// VertexColorEnabled makes the per-vertex colour show instead of the effect's diffuse
 		// colour.
-		var basicEffect = new BasicEffect(graphicsDevice)
+		using var basicEffect = new BasicEffect(graphicsDevice)
 		{
 			World = world,
 			View = camera.View,
@@ -276,7 +277,7 @@ public class ModelHelper
 
 	public static void DebugDraw(GraphicsDevice graphicsDevice, Matrix view, Matrix projection, Matrix world, Ray ray, Color color, float length = 50.0f)
 	{
-		var basicEffect = new BasicEffect(graphicsDevice)
+		using var basicEffect = new BasicEffect(graphicsDevice)
 		{
 			World = world,
 			View = view,
@@ -312,7 +313,7 @@ public class ModelHelper
 		Color color
 	)
 	{
-		var basicEffect = new BasicEffect(graphicsDevice)
+		using var basicEffect = new BasicEffect(graphicsDevice)
 		{
 			World = world,
 			View = view,
@@ -338,7 +339,7 @@ public class ModelHelper
 		Color color
 	)
 	{
-		var basicEffect = new BasicEffect(graphicsDevice)
+		using var basicEffect = new BasicEffect(graphicsDevice)
 		{
 			World = transform,
 			View = camera.View,

@@ -94,7 +94,7 @@ namespace ThreeDee.Entities {
 
         public void AddChild(Entity entity) {
             if (children == null) {
-                children = new List<Entity>();
+                Interlocked.CompareExchange(ref children, new List<Entity>(), null);
             }
 
             lock (children) {
@@ -108,7 +108,7 @@ namespace ThreeDee.Entities {
         /// </summary>
         public void AddChildren(IEnumerable<Entity> entitys) {
             if (children == null) {
-                children = new List<Entity>();
+                Interlocked.CompareExchange(ref children, new List<Entity>(), null);
             }
 
             lock (children) {
@@ -121,7 +121,7 @@ namespace ThreeDee.Entities {
         /// </summary>
         public void AddChildFirst(Entity entity) {
             if (children == null) {
-                children = new List<Entity>();
+                Interlocked.CompareExchange(ref children, new List<Entity>(), null);
             }
 
             lock (children) {
@@ -157,9 +157,10 @@ namespace ThreeDee.Entities {
         public void OrderChildrenBy<TKey>(Func<Entity, TKey> keySelector) {
             if (children != null) {
                 lock (children) {
-                    // Swaps in a new sorted list while the old list's lock is still held, so later
-                    // callers lock the new instance.
-                    children = children.OrderBy(keySelector).ToList();
+                    // Sorts within the same list, so every caller keeps locking one instance.
+                    var sorted = children.OrderBy(keySelector).ToList();
+                    children.Clear();
+                    children.AddRange(sorted);
                 }
             }
         }

@@ -71,6 +71,8 @@ namespace ThreeDee.Nodes
             base.Dispose();
             RenderTarget?.Dispose();
             RenderTarget = null;
+            cleanUp?.Dispose();
+            cleanUp = null;
 
             Root?.Dispose();
             Root = null;
@@ -150,8 +152,15 @@ namespace ThreeDee.Nodes
             if(needsRenderTargetCreation && Bounds.Width > 0 && Bounds.Height > 0)
             {
                 needsRenderTargetCreation = false;
-                cleanUp = RenderTarget;
-                RenderTarget = new RenderTarget2D(GraphicsDevice, Bounds.Width * MultiSamples, Bounds.Height * MultiSamples, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8);
+                lock (renderTargetLock)
+                {
+                    // A target still pending keeps the image shown; the unrendered one goes.
+                    if (cleanUp == null)
+                        cleanUp = RenderTarget;
+                    else
+                        RenderTarget?.Dispose();
+                    RenderTarget = new RenderTarget2D(GraphicsDevice, Bounds.Width * MultiSamples, Bounds.Height * MultiSamples, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8);
+                }
             }
 
             // Scene state only advances after the previous frame's texture has been drawn.
