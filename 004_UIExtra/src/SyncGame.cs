@@ -262,9 +262,9 @@ namespace UIExtra
 						}
 					}
 					var noRevision = new Version(version?.Major ?? 0, version?.Minor ?? 0, version?.Build ?? 0);
-					// A release with the same major version marked Disabled tells the user this build
-					// is blocked.
-					var r1 = releases.FirstOrDefault(r => r.Version.Major == noRevision.Major);
+					// The release of this version (revision aside) marked Disabled tells the user this
+					// build is blocked.
+					var r1 = releases.FirstOrDefault(r => r.Version == noRevision);
 					if(r1 != null && r1.Disabled)
 					{
 						Popuper.PopupMessage("This release of FPVTrackside has been disabled. Please visit the FPVTrackside website for more information", DownloadsPage);
