@@ -968,8 +968,18 @@ public class Bracket
 
     public void EditRace(string raceId, System.Collections.Generic.IList<string> newPlacement)
     {
+        // A refused placement leaves the bracket as it was before the reset.
+        string before = BracketJson.Serialize(state);
         ResetRace(raceId);
-        ApplyPlacement(raceId, newPlacement);
+        try
+        {
+            ApplyPlacement(raceId, newPlacement);
+        }
+        catch
+        {
+            state = BracketJson.Deserialize<BracketState>(before)!;
+            throw;
+        }
     }
 
     public void ResetRace(string raceId)

@@ -620,15 +620,27 @@ public class Qual
             ApplyPlacement(raceId, placement);
             return;
         }
-        // ApplyPlacement rejects completed races, so the result is cleared first; a chase heat's
-        // wins are then counted again without it, and again in order once it is recorded.
+        // ApplyPlacement rejects completed races, so the result is cleared first, and put back if
+        // the new placement is refused; a chase heat's wins are then counted again without it, and
+        // again in order once it is recorded.
+        var (winners, losers, full) = (r.Winners, r.Losers, r.FullPlacement);
         r.Winners = null;
         r.Losers = null;
         r.IsComplete = false;
         r.FullPlacement = false;
         if (r.Bracket == "chase-the-ace")
             RecomputeCTA();
-        ApplyPlacement(raceId, placement);
+        try
+        {
+            ApplyPlacement(raceId, placement);
+        }
+        catch
+        {
+            (r.Winners, r.Losers, r.IsComplete, r.FullPlacement) = (winners, losers, true, full);
+            if (r.Bracket == "chase-the-ace")
+                RecomputeCTA();
+            throw;
+        }
         if (r.Bracket == "chase-the-ace")
             RecomputeCTA();
     }

@@ -60,6 +60,20 @@ public class RaceFormatTests
         Assert.Equal(2, Gf("GF-2").Pilots.Count);
     }
 
+    /// <summary>An edit of a run race that the engine refuses leaves its result, and the races it fed, as they were.</summary>
+    [Theory]
+    [InlineData("elimination")]
+    [InlineData("qualifier")]
+    public void RefusedEditKeepsTheResult(string kind)
+    {
+        var format = RaceFormats.Create(kind, Config(c => c.EliminationType = "double"));
+        var first = format.Races().Where(r => r.Pilots?.Count > 0).OrderBy(r => r.Round).First();
+        format.ApplyPlacement(first.Id, first.Pilots);
+        string before = format.StateJson();
+        Assert.Throws<BracketException>(() => format.EditRace(first.Id, first.Pilots.Take(1).ToList()));
+        Assert.Equal(before, format.StateJson());
+    }
+
     [Fact]
     public void QualifierRanksTheFieldWithoutAChampion() => AssertEnd(Play("qualifier", Config()), "");
 
