@@ -16,9 +16,11 @@ public sealed class HostServer : IDisposable
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
     public string BaseUrl { get; }
 
-    public HostServer(string startDelaySeconds)
+    /// <param name="prepare">Writes files into the data directory before the program starts.</param>
+    public HostServer(string startDelaySeconds, Action<string> prepare = null)
     {
         BaseUrl = Processes.FreeLoopbackUrl();
+        if (prepare != null) prepare(Directory.CreateDirectory(DataDirectory).FullName);
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "HostProgram.dll"), "--data", DataDirectory, "--listen", BaseUrl, "--start-delay", startDelaySeconds },
@@ -37,7 +39,7 @@ public sealed class HostServer : IDisposable
             if (process.HasExited || i == 300) throw new InvalidOperationException("the host program did not start:\n" + output);
             bool listening;
             lock (output) listening = output.ToString().Contains("Listening on");
-            try { if (listening && client.GetAsync(BaseUrl + "api/v1").Result.IsSuccessStatusCode) break; }
+            try { if (listening && client.GetAsync(BaseUrl + "api/v1").Result != null) break; }
             catch (AggregateException) { }
             Thread.Sleep(100);
         }

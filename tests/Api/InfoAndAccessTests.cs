@@ -75,4 +75,14 @@ public class InfoAndAccessTests : ApiTest
         Ok("POST", "pilots", new { name = "Ann" }, HttpStatusCode.Created, token);
         Assert.False((bool)Ok("GET", "access", token: token)["trustThisMachine"]);
     }
+
+    /// <summary>A users file that doesn't parse lets nobody in as Admin and is not written over.</summary>
+    [Fact]
+    public void UnreadableUsersFileTrustsNobodyAndIsKept()
+    {
+        const string broken = "{ \"Users\": [ { \"Name\": \"Alex\", ";
+        using var server = new HostServer("0.3", data => File.WriteAllText(Path.Combine(data, "WebUsers.json"), broken));
+        Assert.NotEqual(HttpStatusCode.Created, server.Send("POST", "users", new { name = "Sam", role = "admin", password = "correct horse" }).Status);
+        Assert.Equal(broken, File.ReadAllText(Path.Combine(server.DataDirectory, "WebUsers.json")));
+    }
 }

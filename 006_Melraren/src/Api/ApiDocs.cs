@@ -294,11 +294,12 @@ namespace Melraren.Api
                 s["nullable"] = true;
                 return s;
             }
-            // Any generic enumerable other than string becomes an array of its first type
-            // argument. A dictionary would therefore be shown as an array of its key type.
-            if (t != typeof(string) && t.IsGenericType && typeof(System.Collections.IEnumerable).IsAssignableFrom(t))
+            // An array becomes an array of its element type, and any generic enumerable other than
+            // string an array of its first type argument. A dictionary would therefore be shown as
+            // an array of its key type.
+            if (t.IsArray || t != typeof(string) && t.IsGenericType && typeof(System.Collections.IEnumerable).IsAssignableFrom(t))
             {
-                return new JObject { ["type"] = "array", ["items"] = PropertySchema(t.GetGenericArguments()[0], schemas) };
+                return new JObject { ["type"] = "array", ["items"] = PropertySchema(t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0], schemas) };
             }
             // Nested DTOs become $refs and are registered as a side effect.
             return SchemaFor(t, schemas);

@@ -103,8 +103,8 @@ public static class ApiUsers
   {
     try {
       if(File.Exists(path)) {
-        // A file that doesn't parse is logged and replaced by an empty list here. The next Save
-        // overwrites the old contents.
+        // A file that can't be read or doesn't parse is logged and the error raised, so nothing is
+        // cached or saved over it and the next access reads it again.
         var d = JsonConvert.DeserializeObject<ApiUsersFile>(File.ReadAllText(path));
         if(d != null) {
           // Older or hand-edited files may lack these lists. Filling them here lets the rest of
@@ -116,6 +116,7 @@ public static class ApiUsers
       }
     } catch(Exception e) {
       Logger.HTTP.LogException(typeof(ApiUsers), e);
+      throw;
     }
     return new ApiUsersFile();
   }
@@ -469,6 +470,8 @@ public static class ApiUsers
         catch(FormatException) { iters = Pbkdf2Iterations; }
       }
     }
+    // An unparsed count may be zero or negative, which the derivation refuses.
+    if(!parsed) iters = Pbkdf2Iterations;
     // The output length follows the stored hash, so hashes of any stored length can be compared.
     var test = Rfc2898DeriveBytes.Pbkdf2(password, salt, iters, HashAlgorithmName.SHA256, hash.Length);
     return CryptographicOperations.FixedTimeEquals(test, hash) && parsed;

@@ -56,7 +56,7 @@ namespace Melraren.Api
       Write("DELETE", "rounds/{roundId}", "Rounds", "Delete a round", null, typeof(OkDto), DeleteRound,
         "Races in the round that haven't been run are deleted with it; finished races are kept.");
       Get("rounds/{roundId}/races", "Rounds", "List a round's races", typeof(RaceSummaryDto), r =>
-        RaceManager.GetRaces(RoundRef(r)).Select(ToSummary).ToList(), null, true);
+        RaceManager.GetRaces(RoundRef(r)).Where(x => x.Valid).Select(ToSummary).ToList(), null, true);
 
       // --- races ---
 

@@ -246,7 +246,10 @@ namespace Melraren.Api
                 throw ApiException.Conflict(forward ? "there is no next race" : "there is no previous race");
             }
 
-            RaceManager.SetRace(target);
+            if (!RaceManager.SetRace(target))
+            {
+                throw ApiException.Conflict("FPVTrackside refused to select the race");
+            }
             return RaceControlState();
         }
 

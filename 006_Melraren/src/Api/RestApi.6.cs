@@ -58,7 +58,8 @@ public partial class RestApi {
 		StageRecord rec = EngineCall(() => stages.Create(body.Name.Trim(), format, setup, pilots, body.SeatChannels));
 		if (body.AutoSend) stages.SetAutoSend(rec, true);
 		Log("stage created " + rec.Name);
-		return Full(rec);
+		// The record is re-read from the store because SetAutoSend may have replaced it.
+		return Full(stages.Store.Get(rec.Id));
 	}
 
 	object PatchStage(ApiRequest r) {
