@@ -467,10 +467,10 @@ public static class ApiUsers
       // runs.
       if(p.Length == 4 && p[0] == "pbkdf2-sha256" && int.TryParse(p[1], out iters) && iters > 0) {
         try { salt = Convert.FromBase64String(p[2]); hash = Convert.FromBase64String(p[3]); parsed = true; }
-        catch(FormatException) { iters = Pbkdf2Iterations; }
+        catch(FormatException) { }
       }
     }
-    // An unparsed count may be zero or negative, which the derivation refuses.
+    // Any unparsed entry derives over the default count; a zero or negative one would be refused.
     if(!parsed) iters = Pbkdf2Iterations;
     // The output length follows the stored hash, so hashes of any stored length can be compared.
     var test = Rfc2898DeriveBytes.Pbkdf2(password, salt, iters, HashAlgorithmName.SHA256, hash.Length);
