@@ -153,12 +153,12 @@ public class ModelHelper
 	}
 
 	/// <summary>
-	///   Calculates the bounding box of Entitys using the translation of each of their transforms.
+	///   Calculates the bounding box of entities using the translation of each of their transforms.
 	/// </summary>
-	public static BoundingBox CreateBoundingBox(IEnumerable<Entity> Entitys)
+	public static BoundingBox CreateBoundingBox(IEnumerable<Entity> entities)
 	{
 		var vertices = new List<Vector3>();
-		foreach (var entity in Entitys)
+		foreach (var entity in entities)
 		{
 			// Only translations are used, so the box spans entity origins, not their extents.
 			vertices.Add(entity.Transform.Translation);

@@ -21,14 +21,14 @@ namespace ThreeDee.Entities {
             var forward = Vector3.Forward;
             for (int i = 0; i < 4; i++) {
                 int vertexCount = vertices.Count;
-                float radiansPerWheel = MathHelper.TwoPi / 4;
+                float radiansPerSide = MathHelper.TwoPi / 4;
                 // Rotating the components gives a vector at right angles to forward, which becomes
                 // the base radius of 0.1.
                 var v = new Vector3(forward.Z, forward.X, forward.Y);
                 v *= 0.1f;
 
-                var q1 = Quaternion.CreateFromAxisAngle(forward, radiansPerWheel * (i + 1));
-                var q2 = Quaternion.CreateFromAxisAngle(forward, radiansPerWheel * i);
+                var q1 = Quaternion.CreateFromAxisAngle(forward, radiansPerSide * (i + 1));
+                var q2 = Quaternion.CreateFromAxisAngle(forward, radiansPerSide * i);
                 var p1 = Vector3.Transform(v, q1);
                 var p2 = Vector3.Transform(v, q2);
                 // Each side is flat shaded with the normal averaged from its two base corners.

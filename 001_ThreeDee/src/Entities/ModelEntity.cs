@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Microsoft.Xna.Framework.Graphics;
-using ThreeDee.Managers;
 
 namespace ThreeDee.Entities {
     /// <summary>

@@ -17,8 +17,7 @@ namespace ThreeDee.Maths
         /// </summary>
         public static Vector3 ToEulerAngles(Quaternion q)
         {
-            Vector3 angles;
-            angles = new Vector3();
+            var angles = new Vector3();
 
             double w = q.W * q.W;
             double x = q.X * q.X;

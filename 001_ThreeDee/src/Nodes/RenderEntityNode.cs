@@ -186,7 +186,7 @@ namespace ThreeDee.Nodes
                 var originalBlend = graphicsDevice.BlendState;
                 var originalRasterizer = graphicsDevice.RasterizerState;
                 var originalSampler = graphicsDevice.SamplerStates[0];
-                var origianlDepthStencil = graphicsDevice.DepthStencilState;
+                var originalDepthStencil = graphicsDevice.DepthStencilState;
 
                 var viewport = new Rectangle(0, 0, RenderTarget.Width, RenderTarget.Height);
                 graphicsDevice.Viewport = new Viewport(viewport);
@@ -206,7 +206,7 @@ namespace ThreeDee.Nodes
                 graphicsDevice.BlendState = originalBlend;
                 graphicsDevice.RasterizerState = originalRasterizer;
                 graphicsDevice.SamplerStates[0] = originalSampler;
-                graphicsDevice.DepthStencilState = origianlDepthStencil;
+                graphicsDevice.DepthStencilState = originalDepthStencil;
                 graphicsDevice.Viewport = originalViewport;
 
                 // The new target now has content, so the old one is no longer needed by Draw.

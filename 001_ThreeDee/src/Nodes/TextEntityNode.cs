@@ -74,8 +74,7 @@ namespace ThreeDee.Nodes
                     // Centres the label's Size box on the projected point.
                     p.X -= Size.Width / 2;
                     p.Y -= Size.Height / 2;
-                    var b = new RectangleF(p, Size);
-                    return b;
+                    return new RectangleF(p, Size);
                 }
             }
             OnScreen = false;
