@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 
 
@@ -23,9 +22,9 @@ namespace FPVWebsite
 		/// </summary>
 		public BaseObject(RaceLib.BaseObject baseObject)
 		{
-			ID = (baseObject.ID);
-			Modified = (baseObject.Modified);
-			Creation = (baseObject.Creation);
+			ID = baseObject.ID;
+			Modified = baseObject.Modified;
+			Creation = baseObject.Creation;
 		}
 
 

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using RaceLib;
 
 
@@ -28,10 +27,10 @@ namespace FPVWebsite
 		/// <summary>
 		/// An unmatched or null name returns default(S), not an error; matching is case-sensitive.
 		/// </summary>
-		public static S GetEnumFromString<S>(string eventType)
+		public static S GetEnumFromString<S>(string name)
 		{
 			foreach (S e in Enum.GetValues(typeof(S)))
-				if (e.ToString() == eventType)
+				if (e.ToString() == name)
 					return e;
 			return default(S);
 		}
