@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework;
 using RaceLib;
 using Tools;
 using UI;
-using ExternalData;
 
 namespace UIExtra
 {
@@ -171,7 +170,7 @@ namespace UIExtra
 			// confirmation, since it moves ownership.
 			if (eventManager?.Event?.Club != null && eventManager.Event.Club.ID != syncManager.ClubID)
 			{
-				string tosyncClubName = "Login Club";
+				string loginClubName = "Login Club";
 				string localClubName = "Local Club";
 				if(eventManager.Event.Club != null)
 				{
@@ -182,15 +181,15 @@ namespace UIExtra
 					var club = database.GetObject<Club>(syncManager.ClubID);
 					if(club != null)
 					{
-						tosyncClubName = club.Name;
+						loginClubName = club.Name;
 					}
 				}
 
-				PopupLayer popuper = GetLayer<PopupLayer>();
-				if (popuper == null)
+				PopupLayer popupLayer = GetLayer<PopupLayer>();
+				if (popupLayer == null)
 					return;
 
-				popuper.PopupConfirmation($"This event is currently synchronised with '{localClubName}' on racehub.example.\n Synchronising will attempt to move ownership of this event to '{tosyncClubName}'.",
+				popupLayer.PopupConfirmation($"This event is currently synchronised with '{localClubName}' on racehub.example.\n Synchronising will attempt to move ownership of this event to '{loginClubName}'.",
 					() =>
 					{
 						// Ownership is changed locally before the upload so the sync carries the
@@ -219,11 +218,11 @@ namespace UIExtra
 			}
 		}
 
-		private void OnError(SyncType syncType, WorkItem arg1, Exception arg2)
+		private void OnError(SyncType syncType, WorkItem item, Exception exception)
 		{
 			if (syncType != SyncType)
 				return;
-			OnError(arg2);
+			OnError(exception);
 		}
 		protected void OnError(Exception e)
 		{
@@ -244,7 +243,7 @@ namespace UIExtra
 		{
 			if (error == null)
 				return;
-			PopupLayer popuper = GetLayer<PopupLayer>();
+			PopupLayer popupLayer = GetLayer<PopupLayer>();
 			string message = error.Message;
 			// Long messages are replaced by the sync type and exception type; the full exception
 			// still goes to the popup.
@@ -252,7 +251,7 @@ namespace UIExtra
 			{
 				message = $"{SyncType}{error.GetType()}";
 			}
-			popuper.PopupError(message, error);
+			popupLayer.PopupError(message, error);
 
 			error = null;
 		}

@@ -115,7 +115,7 @@ namespace UIExtra
 		/// Synced data may add pilots or change scenes, so both are rebuilt after any sync type
 		/// finishes.
 		/// </summary>
-		private void SyncManager_OnFinished(SyncType st, bool obj)
+		private void SyncManager_OnFinished(SyncType syncType, bool success)
 		{
 			sceneManagerNode.SyncFinished();
 			pilotList.RebuildList();

@@ -19,7 +19,6 @@ using Composition.Text;
 using System.Net;
 using System.Reflection;
 using FPVWebsite;
-using UIExtra;
 
 namespace UIExtra
 {
@@ -145,9 +144,7 @@ namespace UIExtra
 				if (loginManager.HasLogin(syncWith))
 				{
 					var sync = loginManager.GetSync(syncWith);
-					// Copy of the loop variable for the queued lambda.
-					var captured = syncWith;
-					loadingLayer.WorkQueue.Enqueue($"Logging in to {syncWith.ToString()}", () => loginManager.CheckLogin(captured));
+					loadingLayer.WorkQueue.Enqueue($"Logging in to {syncWith.ToString()}", () => loginManager.CheckLogin(syncWith));
 					// Queued items run in order, so each login check runs before that service's
 					// event fetch and all fetches before the selector opens.
 					loadingLayer.WorkQueue.Enqueue($"Fetching events from {syncWith.ToString()}", () => allEvents.AddRange(sync.GetRemoteEvents()));
@@ -214,13 +211,13 @@ namespace UIExtra
 			base.OnStartEvent(eventManager, selectedEvent);
 		}
 
-		public void ErrorSyncingEvent(WorkItem arg1, Exception arg2)
+		public void ErrorSyncingEvent(WorkItem item, Exception exception)
 		{
-			Logger.Sync.LogException(this, arg2);
+			Logger.Sync.LogException(this, exception);
 			Popuper.PopupMessage("Error Synchronising event.");
 		}
 
-		private void CheckReleases(string exension)
+		private void CheckReleases(string extension)
 		{
 			// Runs once per process even if Startup is called again.
 			if (hasCheckedReleases)
@@ -233,15 +230,15 @@ namespace UIExtra
 				loadingLayer.BlockOnLoading = false;
 				try
 				{
-					int NoPilotsReg;
+					int pilotsRegistered;
 					using (var database = DatabaseFactory.Open())
 					{
 						// The total of registered pilots across all local events is sent with the
 						// release query.
-						NoPilotsReg = database.GetSimpleEvents().Select(e => e.PilotsRegistered).Sum();
+						pilotsRegistered = database.GetSimpleEvents().Select(e => e.PilotsRegistered).Sum();
 					
 					}
-					var releases = FPVWebsiteSync.GetReleases(NoPilotsReg).ToArray();
+					var releases = FPVWebsiteSync.GetReleases(pilotsRegistered).ToArray();
 					if (releases.Any() == false)
 					{
 						return;
@@ -255,7 +252,7 @@ namespace UIExtra
 						var release = v.FileVersions.OrderByDescending(r=>r.MinorRevision).FirstOrDefault();
 						if (release == null)
 							continue;
-						if (v.Installers.Windows.Any(r => r.EndsWith(exension)) && release > version)
+						if (v.Installers.Windows.Any(r => r.EndsWith(extension)) && release > version)
 						{
 							Popuper.PopupConfirmation("FPVTrackside is out of date. New Version is " + release.ToString() + ". \nDownload Now?", DownloadsPage);
 							break;
@@ -264,8 +261,8 @@ namespace UIExtra
 					var noRevision = new Version(version?.Major ?? 0, version?.Minor ?? 0, version?.Build ?? 0);
 					// The release of this version (revision aside) marked Disabled tells the user this
 					// build is blocked.
-					var r1 = releases.FirstOrDefault(r => r.Version == noRevision);
-					if(r1 != null && r1.Disabled)
+					var thisRelease = releases.FirstOrDefault(r => r.Version == noRevision);
+					if(thisRelease != null && thisRelease.Disabled)
 					{
 						Popuper.PopupMessage("This release of FPVTrackside has been disabled. Please visit the FPVTrackside website for more information", DownloadsPage);
 					}
@@ -335,9 +332,9 @@ namespace UIExtra
 					DirectoryInfo sponsorDir = new DirectoryInfo(System.IO.Path.Combine(PlatformTools.WorkingDirectory.FullName, "sponsors"));
 					sponsorDir.Create();
 
-					foreach (var webPatreon in sponsors)
+					foreach (var webSponsor in sponsors)
 					{
-						var p = webPatreon.Convert();
+						var p = webSponsor.Convert();
 						if (!string.IsNullOrEmpty(p.Filename))
 						{
 							var url = FPVWebsiteSync.Domain.TrimEnd('/') + p.Filename;
@@ -357,11 +354,11 @@ namespace UIExtra
 
 		private void ClearLogins()
 		{
-			PopupLayer popuper = LayerStack.GetLayer<PopupLayer>();
-			if (popuper == null)
+			PopupLayer popupLayer = LayerStack.GetLayer<PopupLayer>();
+			if (popupLayer == null)
 				return;
 
-			popuper.PopupConfirmation("Clear all logins?", loginManager.ClearSavedLogins);
+			popupLayer.PopupConfirmation("Clear all logins?", loginManager.ClearSavedLogins);
 		}
 
 		/// <summary>
