@@ -470,7 +470,6 @@ namespace BracketEngine
 			}
 			if (!q.CanEditRace(inner, out reason))
 			{
-				reason = reason!;
 				return false;
 			}
 			var idx = IndexOf(label);
