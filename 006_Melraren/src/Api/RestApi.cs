@@ -494,7 +494,7 @@ namespace Melraren.Api
                     || rest[0].Equals("console", StringComparison.OrdinalIgnoreCase)))
                 || (rest.Length == 2 && rest[0].Equals("console", StringComparison.OrdinalIgnoreCase)))
             {
-                /// The documentation in a browser, and the console for using it.
+                // The documentation in a browser, and the console for using it.
                 byte[] file = ApiDocs.ConsoleFile(
                     rest.Length == 1 ? "index.html" : rest[1], out string type);
 
@@ -548,7 +548,7 @@ namespace Melraren.Api
 
                 req.Params = p;
                 // SuccessStatus is the default. A handler may overwrite req.Status, e.g. for a
-                // create, and line 515 sends whatever it holds.
+                // create, and the response is sent with whatever it holds.
                 req.Status = route.SuccessStatus;
 
                 // Roles above zero must authenticate. Role zero still identifies a caller when it
@@ -577,7 +577,7 @@ namespace Melraren.Api
             }
             catch (Exception ex)
             {
-                /// Never let an exception out of the listener.
+                // Never let an exception out of the listener.
                 Logger.HTTP.LogException(this, ex);
                 resp.StatusCode = 500;
                 result = new ApiErrorDto { Ok = false, Code = "internal", Error = ex.Message };
