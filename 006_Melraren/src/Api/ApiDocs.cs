@@ -32,8 +32,8 @@ namespace Melraren.Api
             Dictionary<string, JObject> schemas = new Dictionary<string, JObject>();
             JObject paths = new JObject();
 
-            // An empty template maps to "/api/v1" itself, so no trailing slash is produced.
-            foreach (var item in routes.GroupBy((r) => "/api/v1" + (r.Template.Length > 0 ? "/" + r.Template : "")))
+            // An empty template maps to the prefix itself, so no trailing slash is produced.
+            foreach (var item in routes.GroupBy((r) => "/" + RestApi.Prefix + (r.Template.Length > 0 ? "/" + r.Template : "")))
             {
                 JObject pathItem = new JObject();
                 foreach (ApiRoute route in item)

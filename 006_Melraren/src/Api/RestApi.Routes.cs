@@ -435,8 +435,8 @@ namespace Melraren.Api
         SignedInAs = r.Caller.Name,
         SignedInVia = r.Caller.Via,
         RaceControlEnabled = raceControl != null,
-        Docs = "/api/v1/docs",
-        OpenApi = "/api/v1/openapi.json"
+        Docs = "/" + Prefix + "/docs",
+        OpenApi = "/" + Prefix + "/openapi.json"
       };
     }
   }
